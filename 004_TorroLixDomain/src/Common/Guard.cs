@@ -41,7 +41,7 @@ internal static class Guard
     /// <exception cref="DomainRuleViolationException">
     /// Wenn der Zeitpunkt einen Versatz zu UTC hat.
     /// </exception>
-    public static DateTimeOffset Utc(DateTimeOffset value, string fieldDisplayName)
+    public static DateTimeOffset Utc(DateTimeOffset value, string fieldDisplayName = "Der Zeitpunkt")
     {
         // Any nonzero offset is rejected, even when it denotes the same instant, so all stored
         // timestamps share one offset.

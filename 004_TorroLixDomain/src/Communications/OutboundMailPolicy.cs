@@ -67,8 +67,8 @@ public static class OutboundMailPolicy
         // blocked as not due.
         return proposal.ActionType switch
         {
-            ReceivableActionType.PolitelyFollowUpOverdueInvoice
-            or ReceivableActionType.SendFirmPaymentReminder => null,
+            ReceivableActionType.PrepareReminder
+            or ReceivableActionType.FollowUpPaymentPromise => null,
 
             _ => OutboundBlockReason.NotDueForReminder
         };

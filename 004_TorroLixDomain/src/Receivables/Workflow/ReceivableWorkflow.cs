@@ -163,9 +163,9 @@ public static class ReceivableWorkflow
             WorkflowRule.Dispute => ResolveDispute(),
             WorkflowRule.PaymentPromise => PaymentPromise(),
             WorkflowRule.NotOverdue => NoActionOrDueFollowUp(
-                facts.DueDate > today ? ActionReason.NotOverdue
+                facts.DueDate > today ? ActionReason.NotYetDue
                 : facts.DueDate == today ? ActionReason.DueToday
-                : ActionReason.PreDunningPhase,
+                : ActionReason.WithinGracePeriod,
                 startDunning),
             WorkflowRule.Overdue => Proposal(
                 ReceivableActionType.PrepareReminder,

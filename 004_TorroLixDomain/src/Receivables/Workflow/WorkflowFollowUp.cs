@@ -19,7 +19,7 @@ public sealed record WorkflowFollowUp(FollowUpReason Reason, DateOnly DueDate);
 /// <see cref="ReceivableStatus.PaymentPromised"/>.</param>
 /// <param name="IsMissingFromSource">Hinweis: Papier, das die Quelle nicht kennt.</param>
 /// <param name="OpenFollowUps">Die zu diesem Vorgang offenen Wiedervorlagen.</param>
-public sealed record ReceivableWorkflowFacts(
+public sealed partial record ReceivableWorkflowFacts(
     Guid ReceivableCaseId,
     InvoiceStatus InvoiceStatus,
     DateOnly DueDate,
