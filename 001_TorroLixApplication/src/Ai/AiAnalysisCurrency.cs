@@ -28,7 +28,7 @@ internal static class AiAnalysisCurrency
         // configuration or a resolvable provider, the analysis's own provider and model are used,
         // so only input changes affect the fingerprint.
         var route = configuration is not null && providers.Get(configuration.ProviderType) is { } provider
-            ? new AiRoute(configuration.ProviderType, provider.GetModelId(AiTaskType.MessageClassification))
+            ? new AiRoute(configuration.ProviderType, provider.GetModelId(AiTaskType.Classification))
             : new AiRoute(analysis.ProviderType, analysis.ModelId);
 
         return AiPromptBuilder

@@ -5,31 +5,37 @@ namespace TorroLix.Application.Ai;
 
 internal static class AiCaseContextLoader
 {
-    public static async Task<AiCaseContext> LoadAsync(
+    public static async Task<AiCaseContext?> LoadAsync(
         IUnitOfWork unitOfWork,
         Guid? receivableCaseId,
-        bool includeCustomer,
-        CancellationToken cancellationToken)
+        bool includeCustomer = false,
+        CancellationToken cancellationToken = default)
     {
-        // Without a case id there is nothing to load, and the empty context is returned.
+        // Without a case id there is nothing to load, and no context is returned.
         if (receivableCaseId is not { } caseId)
         {
-            return AiCaseContext.Empty;
+            return null;
         }
 
-        var receivableCase = await unitOfWork.ReceivableCases.GetAsync(caseId, cancellationToken).ConfigureAwait(false);
+        var receivableCase = await unitOfWork.Receivables.GetByIdAsync(caseId, cancellationToken).ConfigureAwait(false);
 
-        // A missing case or a case without an invoice leaves the invoice null instead of failing.
+        // A missing case or a case without an invoice gives no context instead of failing.
         var invoice = receivableCase?.InvoiceId is { } invoiceId
-            ? await unitOfWork.Invoices.GetAsync(invoiceId, cancellationToken).ConfigureAwait(false)
+            ? await unitOfWork.Invoices.GetByIdAsync(invoiceId, cancellationToken).ConfigureAwait(false)
             : null;
+        if (receivableCase is null || invoice is null)
+        {
+            return null;
+        }
 
         // The customer is loaded only on request and only when the invoice names one; otherwise it
         // stays null.
         var customer = includeCustomer && invoice?.CustomerId is { } customerId
-            ? await unitOfWork.Customers.GetAsync(customerId, cancellationToken).ConfigureAwait(false)
+            ? await unitOfWork.Customers.GetByIdAsync(customerId, cancellationToken).ConfigureAwait(false)
             : null;
 
-        return new AiCaseContext(receivableCase, invoice, customer);
+        return new AiCaseContext(
+            invoice.InvoiceNumber, invoice.OpenAmount.Amount, invoice.Currency.Value, invoice.DueDate,
+            receivableCase.Status, receivableCase.PausedUntil, invoice.MissingFromSourceSinceUtc.HasValue, customer?.Name);
     }
 }

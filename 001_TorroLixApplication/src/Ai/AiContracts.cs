@@ -274,7 +274,7 @@ public static class AiPromptBuilder
     private static string StatusText(AiCaseContext context) => context.Status switch
     {
         ReceivableStatus.Disputed => "Streitfall in Klärung",
-        ReceivableStatus.PromisedToPay => context.PausedUntil is { } until
+        ReceivableStatus.PaymentPromised => context.PausedUntil is { } until
             ? "Zahlungszusage bis " + until.ToString("dd.MM.yyyy", German)
             : "Zahlungszusage",
         ReceivableStatus.Closed => "abgeschlossen",

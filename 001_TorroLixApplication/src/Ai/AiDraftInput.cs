@@ -21,12 +21,12 @@ internal static class AiDraftInput {
                                       .ConfigureAwait(false);
         // A message reassigned to another case since drafting yields null, not a fingerprint for
         // the wrong case.
-        if (message is not { Direction: CommunicationDirection.Incoming }
+        if (message is not { Direction: CommunicationDirection.Inbound }
             || message.ReceivableCaseId != receivableCaseId)
             return null;
 
         var context = await AiCaseContextLoader.LoadAsync(unitOfWork, receivableCaseId,
-                                                          communicationHistory: true,
+                                                          includeCustomer: true,
                                                           cancellationToken).ConfigureAwait(false);
         return context is null
             ? null

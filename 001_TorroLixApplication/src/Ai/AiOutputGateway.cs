@@ -63,7 +63,7 @@ public static class AiOutputParsers
         // Conservative floor: low confidence, unclear intent or any promise date routes to human review
         var review = root.GetProperty("requires_human_review").GetBoolean()
             || confidence < AiPolicy.ReviewConfidenceThreshold
-            || intent == CommunicationIntent.Unclear
+            || intent == CommunicationIntent.Unknown
             || promise is not null;
         return new ValidatedClassification(intent, confidence, promise, trimmedReference.Length == 0 ? null : trimmedReference, reason, review);
     }

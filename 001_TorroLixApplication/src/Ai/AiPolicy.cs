@@ -19,5 +19,5 @@ public static class AiPolicy
     /// decided.
     /// </summary>
     public static bool IsDecidedDeterministically(AiCaseContext context) =>
-        context is not null && (context.OpenAmount <= 0m || context.Status == ReceivableStatus.Paid);
+        context is not null && (context.OpenAmount <= 0m || context.Status == ReceivableStatus.Closed);
 }

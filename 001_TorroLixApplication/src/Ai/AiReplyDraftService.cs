@@ -42,7 +42,7 @@ public sealed class AiReplyDraftService(
         CancellationToken cancellationToken) {
         // One run per message and task; a second concurrent call gets AlreadyRunning instead of a
         // second draft, and disposing the lease ends the block.
-        using var lease = _guard.TryEnter(messageId, AiTaskType.ReplySuggestion);
+        using var lease = _guard.TryEnter(messageId, AiTaskType.DraftReply);
         if (lease is null) return new AiDraftResult(AiRunStatus.AlreadyRunning, null, null, null);
 
         AiConfiguration? configuration;
@@ -58,7 +58,7 @@ public sealed class AiReplyDraftService(
             context = message is null
                 ? null
                 : await AiCaseContextLoader.LoadAsync(unitOfWork, message.ReceivableCaseId,
-                                                       communicationHistory: true,
+                                                       includeCustomer: true,
                                                        cancellationToken).ConfigureAwait(false);
         }
         // A stored configuration naming a provider with zero or duplicate adapters counts as not
@@ -71,14 +71,14 @@ public sealed class AiReplyDraftService(
 
         // Auf die Eingangsnachricht antworten wir nur, wenn sie einem eindeutigen
         // Vorgang zugeordnet ist.
-        if (message is not { Direction: CommunicationDirection.Incoming,
+        if (message is not { Direction: CommunicationDirection.Inbound,
                              ReceivableCaseId: { } caseId } || context is null)
             return new AiDraftResult(AiRunStatus.NotAllowed, null, null,
                 "Antwortentwürfe sind nur für eingehende, eindeutig einem Vorgang zugeordnete Nachrichten möglich.");
 
         // Preparation yields the case version and recipient that the later save is checked
         // against, so changes made during the AI call are detected.
-        var proposal = await _outbound.PrepareAsync(caseId, DraftKind.PaymentReminderReply,
+        var proposal = await _outbound.PrepareAsync(caseId, DraftKind.General,
             cancellationToken).ConfigureAwait(false);
         // A block reason takes precedence over the recipient check and is turned into the
         // user-facing text for that reason.
@@ -96,7 +96,7 @@ public sealed class AiReplyDraftService(
         if (string.IsNullOrEmpty(apiKeyValue))
             return new AiDraftResult(AiRunStatus.MissingKey, null, null, null);
 
-        var modelId = provider.GetModelId(AiTaskType.ReplySuggestion);
+        var modelId = provider.GetModelId(AiTaskType.DraftReply);
         var prompt = AiPromptBuilder.DraftReply(
             new AiMessageInput(message.Id, message.Subject, message.NormalizedBody),
             context, _clock.GetLocalToday(), new AiRoute(configuration.ProviderType, modelId));
@@ -104,7 +104,7 @@ public sealed class AiReplyDraftService(
         // it.
         var timer = Stopwatch.StartNew();
         _logger.LogInformation("AI-Antwortentwurf gestartet ({Provider}, {Task}).",
-            configuration.ProviderType, AiTaskType.ReplySuggestion);
+            configuration.ProviderType, AiTaskType.DraftReply);
         var outcome = await provider.CompleteAsync(prompt.Request, AiApiKey.Create(apiKeyValue),
             cancellationToken).ConfigureAwait(false);
         // A successful call whose text does not parse still counts as a provider error, reported
@@ -147,5 +147,5 @@ public sealed class AiReplyDraftService(
     /// SingleLine returns null gives "Ihre Nachricht".
     /// </summary>
     private static string DefaultSubject(string? originalSubject)
-        => MessageText.SingleLine(originalSubject) is { } subject ? $"AW: {subject}" : "Ihre Nachricht";
+        => MessageText.SingleLine(originalSubject, CommunicationMessage.SubjectMaxLength - 4) is { } subject ? $"AW: {subject}" : "Ihre Nachricht";
 }

@@ -9,34 +9,32 @@ namespace TorroLix.Application.Ai;
 /// </summary>
 public static class AiReviewPolicy {
     /// <summary>
-    /// Paid maps to MarkAsPaid, but only SetPaymentPromise and SetNextReminderDate count as case
-    /// changes in ChangesCase. Intents not listed, including values added later, fall back to None.
+    /// AlreadyPaid maps to ProposePaymentVerification, but only ProposePaymentPromise and ProposeDispute
+    /// count as case changes in ChangesCase. Intents not listed, including values added later, fall
+    /// back to ReviewOnly.
     /// </summary>
     public static AiReviewAction ProposedActionFor(CommunicationIntent intent) => intent switch {
-        CommunicationIntent.PaymentPromise => AiReviewAction.SetPaymentPromise,
-        CommunicationIntent.PaymentPause => AiReviewAction.SetNextReminderDate,
-        CommunicationIntent.NotReachable => AiReviewAction.ManualReview,
-        CommunicationIntent.AsksQuestion => AiReviewAction.CreateReplyDraft,
-        CommunicationIntent.PartialPayment => AiReviewAction.CreateReplyDraft,
-        CommunicationIntent.Other => AiReviewAction.ManualReview,
-        CommunicationIntent.AutoReply => AiReviewAction.ManualReview,
-        CommunicationIntent.Paid => AiReviewAction.MarkAsPaid,
-        _ => AiReviewAction.None,
+        CommunicationIntent.PaymentPromised => AiReviewAction.ProposePaymentPromise,
+        CommunicationIntent.InvoiceDispute => AiReviewAction.ProposeDispute,
+        CommunicationIntent.GeneralQuestion => AiReviewAction.ProposeReply,
+        CommunicationIntent.PartialPaymentRequested => AiReviewAction.ProposeReply,
+        CommunicationIntent.AlreadyPaid => AiReviewAction.ProposePaymentVerification,
+        _ => AiReviewAction.ReviewOnly,
     };
 
     /// <inheritdoc cref="ProposedActionFor(CommunicationIntent)"/>
     public static AiReviewAction ProposedActionFor(AiAnalysis analysis) {
         // Failed or incomplete analyses never propose an action, whatever intent they carry.
         ArgumentNullException.ThrowIfNull(analysis);
-        return analysis.Outcome != AiAnalysisOutcome.Succeeded
-            ? AiReviewAction.None
+        return analysis.Outcome != AiAnalysisOutcome.Valid
+            ? AiReviewAction.ReviewOnly
             : ProposedActionFor(analysis.Intent);
     }
 
     /// <summary>Ob <paramref name="action"/> den Zustand des Vorgangs ändert
     /// (nicht bloß einen Entwurf anlegt) – dann ist eine Versionsprüfung nötig.</summary>
     public static bool ChangesCase(AiReviewAction action)
-        => action is AiReviewAction.SetPaymentPromise or AiReviewAction.SetNextReminderDate;
+        => action is AiReviewAction.ProposePaymentPromise or AiReviewAction.ProposeDispute;
 }
 
 /// <summary>Die bereits getroffene Entscheidung zu einer

@@ -117,7 +117,7 @@ public sealed class AiReviewService
                 null => "Die Nachricht ist keinem Vorgang zugeordnet – bitte zuerst zuordnen.",
                 { IsPaid: true } or { Status: ReceivableStatus.Closed }
                     => "Die Rechnung ist bezahlt bzw. der Vorgang abgeschlossen – keine Übernahme möglich.",
-                { Status: ReceivableStatus.Disputed } when proposedAction == AiReviewAction.RecordDispute
+                { Status: ReceivableStatus.Disputed } when proposedAction == AiReviewAction.ProposeDispute
                     => "Für den Vorgang ist bereits ein Streitfall erfasst.",
                 { Status: ReceivableStatus.Disputed }
                     => "Während eines Streitfalls kann kein Zahlungsversprechen erfasst werden.",
@@ -126,8 +126,8 @@ public sealed class AiReviewService
         }
 
         return new AiReviewProposal(
-            MessageId: message.Id,
-            AnalysisId: analysis.Id,
+            CommunicationMessageId: message.Id,
+            AiAnalysisId: analysis.Id,
             ReceivableCaseId: message.ReceivableCaseId,
             Intent: analysis.Intent,
             Confidence: analysis.Confidence,
@@ -136,14 +136,14 @@ public sealed class AiReviewService
             PaymentPromiseDate: analysis.PaymentPromiseDate,
             InvoiceReference: analysis.InvoiceReference,
             RequiresHumanReview: analysis.RequiresHumanReview,
-            InputFingerprint: analysis.InputFingerprint,
+            AnalysisFingerprint: analysis.InputFingerprint,
             Status: status,
-            LastDecision: decision is null
+            Decision: decision is null
                 ? null
                 : new AiReviewDecisionView(decision.Decision, decision.AppliedAction, decision.ConfirmedPaymentDate, decision.CreatedAtUtc),
-            CaseFacts: facts,
-            BlockedReason: blockedReason,
-            StillCurrent: current);
+            Case: facts,
+            BlockReason: blockedReason,
+            IsAnalysisCurrent: current);
     }
 
     // ------------------------------------------------------------------------------------------
@@ -170,14 +170,14 @@ public sealed class AiReviewService
                 // Runs inside the case service's own unit of work, so a thrown outdated or
                 // already-decided exception cancels the promise too and nothing is saved.
                 var (_, analysis) = await LoadForDecisionAsync(
-                    unitOfWork, messageId, analysisId, receivableCaseId, AiReviewAction.RecordPaymentPromise, nowUtc, token).ConfigureAwait(false);
+                    unitOfWork, messageId, analysisId, receivableCaseId, AiReviewAction.ProposePaymentPromise, nowUtc, token).ConfigureAwait(false);
 
                 // The decision stores the user's confirmed date, not the AI date; both appear in
                 // the audit text so a difference between them stays visible.
                 unitOfWork.AiReviewDecisions.Add(AiReviewDecision.Accept(
                     analysis,
                     receivableCaseId,
-                    AiReviewAction.RecordPaymentPromise,
+                    AiReviewAction.ProposePaymentPromise,
                     AiAppliedAction.PaymentPromiseRecorded,
                     confirmedPaymentDate,
                     nowUtc));
@@ -187,10 +187,10 @@ public sealed class AiReviewService
                 var analysedDate = analysis.PaymentPromiseDate is { } d ? Format(d) : "kein Datum";
                 Audit(
                     unitOfWork,
-                    AuditActionType.AiSuggestionAccepted,
+                    AuditActionType.AiReviewAccepted,
                     messageId,
                     nowUtc,
-                    $"AI-Vorschlag übernommen ({Reference(analysis, AiReviewAction.RecordPaymentPromise)} → {AiAppliedAction.PaymentPromiseRecorded}): " +
+                    $"AI-Vorschlag übernommen ({Reference(analysis, AiReviewAction.ProposePaymentPromise)} → {AiAppliedAction.PaymentPromiseRecorded}): " +
                     $"Zahlungsversprechen bis {Format(confirmedPaymentDate)} (vom Benutzer bestätigt; AI-Datum: {analysedDate}).");
             },
             cancellationToken);
@@ -207,30 +207,30 @@ public sealed class AiReviewService
             receivableCaseId,
             expectedVersion,
             confirmedDescription,
-            reopenContactAt: null,
+            reviewDate: null,
             async (unitOfWork, nowUtc, token) =>
             {
                 // Same guard as for the promise, but with the dispute action, so a client cannot
                 // record a dispute against a payment-promise proposal.
                 var (_, analysis) = await LoadForDecisionAsync(
-                    unitOfWork, messageId, analysisId, receivableCaseId, AiReviewAction.RecordDispute, nowUtc, token).ConfigureAwait(false);
+                    unitOfWork, messageId, analysisId, receivableCaseId, AiReviewAction.ProposeDispute, nowUtc, token).ConfigureAwait(false);
 
                 // Disputes carry no confirmed date, hence null here; the confirmed reason text is
                 // held by the dispute action itself.
                 unitOfWork.AiReviewDecisions.Add(AiReviewDecision.Accept(
                     analysis,
                     receivableCaseId,
-                    AiReviewAction.RecordDispute,
+                    AiReviewAction.ProposeDispute,
                     AiAppliedAction.DisputeRecorded,
                     null,
                     nowUtc));
 
                 Audit(
                     unitOfWork,
-                    AuditActionType.AiSuggestionAccepted,
+                    AuditActionType.AiReviewAccepted,
                     messageId,
                     nowUtc,
-                    $"AI-Vorschlag übernommen ({Reference(analysis, AiReviewAction.RecordDispute)} → {AiAppliedAction.DisputeRecorded}): " +
+                    $"AI-Vorschlag übernommen ({Reference(analysis, AiReviewAction.ProposeDispute)} → {AiAppliedAction.DisputeRecorded}): " +
                     $"Streitfall mit vom Benutzer bestätigter Begründung.");
             },
             cancellationToken);
@@ -274,7 +274,7 @@ public sealed class AiReviewService
 
         Audit(
             unitOfWork,
-            accept ? AuditActionType.AiSuggestionAcknowledged : AuditActionType.AiSuggestionRejected,
+            accept ? AuditActionType.AiReviewAcknowledged : AuditActionType.AiReviewRejected,
             messageId,
             nowUtc,
             accept
@@ -326,7 +326,7 @@ public sealed class AiReviewService
             throw new AiReviewAlreadyDecidedException();
         }
 
-        if (message.Direction != CommunicationDirection.Incoming)
+        if (message.Direction != CommunicationDirection.Inbound)
         {
             throw new AiReviewOutdatedException("AI-Vorschläge gelten nur für eingehende Nachrichten.");
         }

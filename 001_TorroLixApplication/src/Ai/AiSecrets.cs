@@ -13,7 +13,7 @@ public static class AiSecrets
     public static SecretKey KeyFor(AiProviderType providerType) => providerType switch
     {
         AiProviderType.Anthropic => AnthropicKey,
-        AiProviderType.OpenAi => OpenAiKey,
+        AiProviderType.OpenAI => OpenAiKey,
         _ => throw new ArgumentOutOfRangeException(nameof(providerType), providerType, "Unbekannter AI-Anbieter.")
     };
 

@@ -60,11 +60,11 @@ public sealed class AiSettingsService
         var draftingEnabled = configuration?.DraftingEnabled ?? false;
 
         var hasOpenAiKey = await _secretStore
-            .ExistsAsync(AiSecrets.KeyFor(AiProviderType.OpenAi), cancellationToken)
+            .ExistsAsync(AiSecrets.KeyFor(AiProviderType.OpenAI), cancellationToken)
             .ConfigureAwait(false);
 
         var hasLocalAiKey = await _secretStore
-            .ExistsAsync(AiSecrets.KeyFor(AiProviderType.LocalAi), cancellationToken)
+            .ExistsAsync(AiSecrets.KeyFor(AiProviderType.Anthropic), cancellationToken)
             .ConfigureAwait(false);
 
         return new AiSettingsView(providerType, classificationEnabled, draftingEnabled, hasOpenAiKey, hasLocalAiKey);
@@ -114,11 +114,11 @@ public sealed class AiSettingsService
             if (changed)
             {
                 unitOfWork.AuditLog.Add(AuditEntry.Create(
-                    AuditActionType.AiSettingsUpdated,
+                    AuditActionType.AiConfigured,
                     EntityType,
                     providerType.ToString(),
                     $"AI-Einstellungen gespeichert: Anbieter {providerType}, Klassifikation {(classificationEnabled ? "an" : "aus")}, Entwürfe {(draftingEnabled ? "an" : "aus")}.",
-                    Domain.Common.ActorType.HumanUser,
+                    Domain.Common.ActorType.User,
                     now));
 
                 await unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -257,7 +257,7 @@ public sealed class AiSettingsService
             EntityType,
             providerType.ToString(),
             summary,
-            Domain.Common.ActorType.HumanUser,
+            Domain.Common.ActorType.User,
             _clock.UtcNow));
 
         await unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

@@ -256,7 +256,7 @@ public sealed class CommunicationClassificationService
                 configuration.ProviderType,
                 modelId,
                 prompt.Fingerprint,
-                AiAnalysisOutcome.InvalidResult,
+                AiAnalysisOutcome.InvalidOutput,
                 CommunicationIntent.Unknown,
                 0m,
                 null,
@@ -269,7 +269,7 @@ public sealed class CommunicationClassificationService
                 configuration.ProviderType,
                 modelId,
                 prompt.Fingerprint,
-                AiAnalysisOutcome.Success,
+                AiAnalysisOutcome.Valid,
                 parsed.Intent,
                 parsed.Confidence,
                 parsed.PaymentPromiseDate,
@@ -310,7 +310,7 @@ public sealed class CommunicationClassificationService
     /// fingerprint counts as current.
     /// </summary>
     private static bool IsCurrent(AiAnalysis analysis, string fingerprint) =>
-        analysis.Outcome == AiAnalysisOutcome.Success &&
+        analysis.Outcome == AiAnalysisOutcome.Valid &&
         string.Equals(analysis.InputFingerprint, fingerprint, StringComparison.Ordinal);
 
     private static AiMessageInput Input(CommunicationMessage message) =>

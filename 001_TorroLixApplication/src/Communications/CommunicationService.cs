@@ -171,7 +171,7 @@ public sealed class CommunicationService
             ?? throw new EntityNotFoundException("Die Nachricht wurde nicht gefunden.");
 
         var now = _clock.UtcNow;
-        var unclear = message.DeliveryStatus is OutboundDeliveryStatus.Unknown
+        var unclear = message.DeliveryStatus is OutboundDeliveryStatus.DeliveryUnknown
             || (message.DeliveryStatus is OutboundDeliveryStatus.Sending
                 && now - message.UpdatedAtUtc >= MailLimits.StaleSendingAfter);
         if (!unclear)
@@ -189,7 +189,7 @@ public sealed class CommunicationService
         if (delivered)
         {
             message.ConfirmDelivered(now);
-            @case?.RecordOutgoingCommunication(message.Subject, isReply: false, robot: true, ActorType.System, now);
+            @case?.RecordOutgoingCommunication(message.Subject, protectsOpenCase: false, clearMatching: false, ActorType.System, now);
         }
         else
         {
@@ -209,7 +209,7 @@ public sealed class CommunicationService
         }
 
         unitOfWork.AuditLog.Add(AuditEntry.Create(
-            delivered ? AuditActionType.OutboundDeliveryConfirmed : AuditActionType.OutboundDeliveryRejected,
+            delivered ? AuditActionType.MailDeliveryConfirmed : AuditActionType.MailDeliveryRejected,
             EntityType, message.Id.ToString(),
             delivered
                 ? "Unklarer Versand als versendet bestätigt."

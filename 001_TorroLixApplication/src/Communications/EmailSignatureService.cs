@@ -222,11 +222,11 @@ public sealed class EmailSignatureService
         // The actor is always recorded as User; the entity id is the signature GUID in its default
         // string form.
         unitOfWork.AuditLog.Add(AuditEntry.Create(
-            action: action,
+            actionType: action,
             entityType: EntityType,
             entityId: signatureId.ToString(),
             summary: summary,
             actor: ActorType.User,
-            utcNow: nowUtc));
+            nowUtc: nowUtc));
     }
 }

@@ -98,28 +98,28 @@ public sealed class MailboxSettingsService
                 // up mailbox like a switched one.
                 configuration = MailboxConfiguration.Create(valid, now);
                 unitOfWork.Mailbox.Add(configuration);
-                change = MailboxConfigurationChange.MailboxIdentityChanged;
+                change = MailboxConfigurationChange.Identity;
                 summary = "Forderungspostfach eingerichtet.";
             }
             else
             {
                 change = configuration.Update(valid, now);
-                summary = change == MailboxConfigurationChange.MailboxIdentityChanged
+                summary = change == MailboxConfigurationChange.Identity
                     ? "Postfachkonfiguration geändert (neue Postfachidentität; der bisherige Synchronisationsstand wird nicht weiterverwendet)."
                     : "Postfachkonfiguration geändert.";
             }
 
             // An unchanged configuration writes neither an audit entry nor a save, and the open
             // transaction is disposed without commit.
-            if (change != MailboxConfigurationChange.Unchanged)
+            if (change != MailboxConfigurationChange.None)
             {
                 unitOfWork.AuditLog.Add(AuditEntry.Create(
-                    action: AuditActionType.MailboxConfigurationSaved,
+                    actionType: AuditActionType.MailboxConfigured,
                     entityType: EntityType,
                     entityId: configuration.Id.ToString(),
                     summary: summary,
                     actor: ActorType.User,
-                    utcNow: now));
+                    nowUtc: now));
                 await unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             }
         }
@@ -153,7 +153,7 @@ public sealed class MailboxSettingsService
         bool removed = await _secretStore.RemoveAsync(MailboxSecrets.PasswordKey, cancellationToken).ConfigureAwait(false);
         if (removed)
         {
-            await AuditAsync(AuditActionType.MailboxPasswordRemoved, "Postfach-Passwort entfernt.", cancellationToken).ConfigureAwait(false);
+            await AuditAsync(AuditActionType.MailboxCredentialsRemoved, "Postfach-Passwort entfernt.", cancellationToken).ConfigureAwait(false);
             _logger.LogInformation("Postfach-Passwort entfernt.");
         }
 
@@ -206,7 +206,7 @@ public sealed class MailboxSettingsService
         // The secret is written before the audit entry; if auditing fails, the new password stays
         // stored with no audit record.
         await _secretStore.SetAsync(MailboxSecrets.PasswordKey, password, cancellationToken).ConfigureAwait(false);
-        await AuditAsync(AuditActionType.MailboxPasswordSet, "Postfach-Passwort hinterlegt bzw. ersetzt.", cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditActionType.MailboxCredentialsReplaced, "Postfach-Passwort hinterlegt bzw. ersetzt.", cancellationToken).ConfigureAwait(false);
         _logger.LogInformation("Postfach-Passwort hinterlegt.");
     }
 
@@ -217,12 +217,12 @@ public sealed class MailboxSettingsService
         // in which case the entry is written with a null entity id.
         MailboxConfiguration? configuration = await unitOfWork.Mailbox.GetConfigurationAsync(cancellationToken).ConfigureAwait(false);
         unitOfWork.AuditLog.Add(AuditEntry.Create(
-            action: action,
+            actionType: action,
             entityType: EntityType,
             entityId: configuration?.Id.ToString(),
             summary: summary,
             actor: ActorType.User,
-            utcNow: _clock.UtcNow));
+            nowUtc: _clock.UtcNow));
         // Each password audit entry is saved in its own unit of work, separate from any
         // configuration transaction.
         await unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

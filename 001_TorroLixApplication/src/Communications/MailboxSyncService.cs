@@ -285,8 +285,8 @@ public sealed class MailboxSyncService : IDisposable
             counters.Imported++;
             // Only Ok and BodyStoredInDedicatedRelease count as clean; every other content status
             // is still imported but counted as a problem.
-            if (message.ContentStatus is not MessageContentStatus.Ok
-                and not MessageContentStatus.BodyStoredInDedicatedRelease)
+            if (message.ContentStatus is not MessageContentStatus.Complete
+                and not MessageContentStatus.NoText)
             {
                 counters.Problems++;
             }

@@ -85,18 +85,18 @@ public sealed class OutboundMailService
         var blockReason = OutboundMailPolicy.GetBlockReason(kind, context.Facts, context.Proposal);
         var signatures = await unitOfWork.EmailSignatures.GetAllAsync(cancellationToken).ConfigureAwait(false);
 
-        // The argument after CaseVersion is always evaluated for DraftKind.Reminder, whatever kind
+        // The argument after CaseVersion is always evaluated for DraftKind.PaymentReminder, whatever kind
         // was requested.
         return new DraftProposal(
             ReceivableCaseId: receivableCaseId,
             Kind: kind,
-            From: configuration?.EmailAddress,
+            FromAddress: configuration?.EmailAddress,
             Recipient: EmailAddresses.TryNormalize(context.Customer.Email),
             Subject: blockReason is null ? OutboundTexts.Subject(kind, context.Invoice.InvoiceNumber) : string.Empty,
             Body: blockReason is null ? OutboundTexts.Body(kind, context.Invoice) : string.Empty,
             BlockReason: blockReason,
             CaseVersion: context.Version,
-            OutboundMailPolicy.GetBlockReason(DraftKind.Reminder, context.Facts, context.Proposal),
+            OutboundMailPolicy.GetBlockReason(DraftKind.PaymentReminder, context.Facts, context.Proposal),
             EmailSignatureService.ToViews(signatures));
     }
 
@@ -149,7 +149,7 @@ public sealed class OutboundMailService
             }
 
             unitOfWork.AuditLog.Add(AuditEntry.Create(
-                AuditActionType.OutboundDeliveryUnknown,
+                AuditActionType.MailDeliveryUnknown,
                 MessageEntityType,
                 message.Id.ToString(),
                 "Versandversuch wurde unterbrochen (z. B. Programmende) – Ausgang unklar, keine automatische Wiederholung.",
@@ -229,7 +229,7 @@ public sealed class OutboundMailService
 
         var context = await LoadCaseAsync(unitOfWork, input.ReceivableCaseId, cancellationToken).ConfigureAwait(false);
         EnsureVersion(context, input.ExpectedVersion);
-        EnsureAllowed(DraftKind.Reply, context);
+        EnsureAllowed(DraftKind.General, context);
 
         var recipient = EmailAddresses.TryNormalize(context.Customer.Email);
 
@@ -262,7 +262,7 @@ public sealed class OutboundMailService
 
         unitOfWork.Drafts.Add(draft);
         unitOfWork.AuditLog.Add(AuditEntry.Create(
-            AuditActionType.AiReplyDraftCreated,
+            AuditActionType.AiDraftCreated,
             DraftEntityType,
             draft.Id.ToString(),
             $"AI-Antwortentwurf erstellt ({input.ProviderType}); nicht versendet, Freigabe erforderlich.",
@@ -387,13 +387,13 @@ public sealed class OutboundMailService
     private static OutboundFailureReason FailureOf(EmailOperationStatus status)
         => status switch
         {
-            EmailOperationStatus.ConnectionFailed => OutboundFailureReason.Connection,
-            EmailOperationStatus.TlsFailure => OutboundFailureReason.Tls,
-            EmailOperationStatus.AuthenticationFailed => OutboundFailureReason.Authentication,
+            EmailOperationStatus.ConnectionFailed => OutboundFailureReason.ConnectionFailed,
+            EmailOperationStatus.TlsFailure => OutboundFailureReason.TlsFailure,
+            EmailOperationStatus.AuthenticationFailed => OutboundFailureReason.AuthenticationFailed,
             EmailOperationStatus.AuthenticationMethodNotSupported => OutboundFailureReason.AuthenticationMethodNotSupported,
-            EmailOperationStatus.ServerRejected => OutboundFailureReason.ServerRejected,
+            EmailOperationStatus.ServerRejected => OutboundFailureReason.Rejected,
             EmailOperationStatus.Timeout => OutboundFailureReason.Timeout,
-            _ => OutboundFailureReason.Protocol
+            _ => OutboundFailureReason.InvalidConfiguration
         };
 
     private static void EnsureVersion(CaseContext context, ReceivableCaseVersion expectedVersion)
@@ -446,7 +446,7 @@ public sealed class OutboundMailService
         // The message must still exist, must be incoming and must belong to this case. A
         // reassigned or deleted message makes the draft outdated.
         if (message is null
-            || message.Direction != CommunicationDirection.Incoming
+            || message.Direction != CommunicationDirection.Inbound
             || message.ReceivableCaseId != receivableCaseId)
         {
             throw new DraftOutdatedException(
@@ -461,14 +461,14 @@ public sealed class OutboundMailService
         // An AI-assisted draft must carry the source message, provider, model and fingerprint. If
         // any of them is missing, it is rejected rather than silently passed. Drafts of any other
         // origin skip this check.
-        if (draft.Origin == DraftOrigin.AiAssisted
+        if (draft.Origin == DraftOrigin.Ai
             && draft.SourceMessageId is { } source && draft.AiProvider is { } provider
             && draft.AiModelId is { } model && draft.AiInputFingerprint is { } fingerprint)
         {
             await EnsureAiInputAsync(unitOfWork, draft.ReceivableCaseId, source, provider, model, fingerprint, cancellationToken).ConfigureAwait(false);
             return;
         }
-        if (draft.Origin != DraftOrigin.AiAssisted)
+        if (draft.Origin != DraftOrigin.Ai)
         {
             return;
         }
@@ -610,7 +610,7 @@ public sealed class OutboundMailService
         draft.Submit(now);
         unitOfWork.Communications.Add(message);
         unitOfWork.AuditLog.Add(AuditEntry.Create(
-            AuditActionType.OutboundSendStarted,
+            AuditActionType.MailSendStarted,
             MessageEntityType,
             message.Id.ToString(),
             "Versand gestartet.",
@@ -678,7 +678,7 @@ public sealed class OutboundMailService
                 case OutboundDeliveryStatus.Sent:
                     message.MarkSent(now);
                     @case?.RecordOutgoingCommunication(message.Subject, protectsOpenCase: false, clearMatching: false, ActorType.User, now);
-                    action = AuditActionType.OutboundSent;
+                    action = AuditActionType.MailSent;
                     break;
 
                 case OutboundDeliveryStatus.Failed:
@@ -690,7 +690,7 @@ public sealed class OutboundMailService
                     {
                         draft.ReturnToDraft(now);
                     }
-                    action = AuditActionType.OutboundFailed;
+                    action = AuditActionType.MailSendFailed;
                     break;
 
                 default:
@@ -698,7 +698,7 @@ public sealed class OutboundMailService
                     // Unlike a confirmed send, an unclear delivery is recorded with
                     // protectsOpenCase set to true, matching the recovery path.
                     @case?.RecordOutgoingCommunication(message.Subject, protectsOpenCase: true, clearMatching: false, ActorType.User, now);
-                    action = AuditActionType.OutboundDeliveryUnknown;
+                    action = AuditActionType.MailDeliveryUnknown;
                     break;
             }
 
@@ -717,13 +717,13 @@ public sealed class OutboundMailService
 
             await unitOfWork.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
-            return new OutboundSendResult(messageId, status, failure, StateRecorded: true);
+            return new OutboundSendResult(messageId, status, failure, ResultRecorded: true);
         }
         catch (Exception exception)
         {
             _logger.LogError(exception, "Das Versandergebnis ({Status}) konnte nicht gespeichert werden.", status);
 
-            return new OutboundSendResult(messageId, status, failure, StateRecorded: false);
+            return new OutboundSendResult(messageId, status, failure, ResultRecorded: false);
         }
     }
 }

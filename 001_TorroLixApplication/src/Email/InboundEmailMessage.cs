@@ -32,7 +32,7 @@ public sealed record InboundEmailMessage
     /// <summary>
     /// Defaults to Missing, so a message built without a body state counts as having no content.
     /// </summary>
-    public MessageContentStatus ContentStatus { get; init; } = MessageContentStatus.Missing;
+    public MessageContentStatus ContentStatus { get; init; } = MessageContentStatus.NoText;
     /// <summary>
     /// Set on its own and not derived from Attachments, so the two can differ.
     /// </summary>

@@ -67,8 +67,8 @@ public sealed class ImportPreview
 
     /// <summary>Die Währungen der Zeilen, die der Import übernimmt.</summary>
     public IReadOnlyList<string> Currencies => Plan.Rows
-        .Where(r => r.Action is ImportRowAction.Applied or ImportRowAction.Corrected
-            or ImportRowAction.Software or ImportRowAction.Reopened)
+        .Where(r => r.Action is ImportRowAction.NewInvoice or ImportRowAction.UpdatedInvoice
+            or ImportRowAction.MarkPaid or ImportRowAction.Unchanged)
         .Select(r => r.Currency)
         .OfType<string>()
         .Distinct(StringComparer.Ordinal)

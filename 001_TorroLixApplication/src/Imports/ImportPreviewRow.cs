@@ -28,10 +28,10 @@ public sealed record ImportPreviewRow
     public bool RequiresReview { get; init; }
 
     /// <summary>
-    /// True when the row would change stored data, either the invoice (new, updated, reopened or
+    /// True when the row would change stored data, either the invoice (new, updated, paid or
     /// missing from snapshot) or the customer (new or updated); unchanged rows return false.
     /// </summary>
     public bool IsChange =>
-        Action is ImportRowAction.New or ImportRowAction.Updated or ImportRowAction.Reopened or ImportRowAction.MissingFromSnapshot
-        || CustomerAction is ImportCustomerAction.New or ImportCustomerAction.Updated;
+        Action is ImportRowAction.NewInvoice or ImportRowAction.UpdatedInvoice or ImportRowAction.MarkPaid or ImportRowAction.MissingFromSnapshot
+        || CustomerAction is ImportCustomerAction.NewCustomer or ImportCustomerAction.UpdatedCustomer;
 }

@@ -91,7 +91,7 @@ public sealed class ReceivablesImportService
         ReceivablesReadResult readResult = await source.ReadAsync(cancellationToken).ConfigureAwait(false);
         // A full snapshot with zero records is refused: applying it would mark every stored
         // invoice of this source as missing.
-        if (mode == ImportMode.FullSnapshot && readResult.RecordsRead == 0)
+        if (mode == ImportMode.CompleteOpenItemsSnapshot && readResult.RecordsRead == 0)
         {
             throw new ReceivablesSourceException(
                 "Die Datei enthält keine Datensätze. Ein vollständiger OP-Bestand ohne Datensätze wird nicht importiert.");
@@ -277,7 +277,7 @@ public sealed class ReceivablesImportService
         var batch = ImportBatch.CreateCompleted(preview.SourceName, preview.Mode, profile.Id, profile.SourceKey, startedAt, _clock.UtcNow, counts);
         unitOfWork.ImportBatches.Add(batch);
         unitOfWork.AuditLog.Add(AuditEntry.Create(
-            AuditActionType.ImportApplied,
+            AuditActionType.ImportCompleted,
             nameof(ImportBatch),
             batch.Id.ToString(),
             $"Import „{preview.SourceName}“ mit Profil „{profile.Name}“ ({ModeText(preview.Mode)}): {counts.NewInvoices} neu, {counts.UpdatedInvoices} geändert, {counts.InvoicesMarkedPaid} bezahlt, " +
@@ -332,8 +332,8 @@ public sealed class ReceivablesImportService
 
     private static string ModeText(ImportMode mode) => mode switch
     {
-        ImportMode.Incremental => "inkrementell",
-        ImportMode.FullSnapshot => "vollständiger OP-Bestand",
+        ImportMode.IncrementalImport => "inkrementell",
+        ImportMode.CompleteOpenItemsSnapshot => "vollständiger OP-Bestand",
         _ => mode.ToString(),
     };
 }

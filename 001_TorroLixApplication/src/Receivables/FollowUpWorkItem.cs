@@ -28,7 +28,7 @@ public sealed record FollowUpWorkItem(
     /// <summary>
     /// Änderungen sind nur an offenen Punkten und nur am aktiven (nicht am erledigten) Vorgang möglich.
     /// </summary>
-    public bool CanChange => IsOpen && CaseStatus != ReceivableStatus.Archived;
+    public bool CanChange => IsOpen && CaseStatus != ReceivableStatus.Closed;
 
     /// <summary>
     /// Carries the due date along with both ids, so an action can be tied to the exact row the user

@@ -107,7 +107,7 @@ public sealed class ReceivableCaseService
                 // This check runs after the dispute is already recorded on the loaded case. A past
                 // review date still throws before saving, so the dispute is not stored either.
                 EnsureNotInPast(reviewDate.Value, context.Today, "Die Klär-Wiedervorlage");
-                context.Case.ScheduleFollowUp(FollowUpReason.ClarifyingDispute, reviewDate.Value, ActorType.User, context.NowUtc);
+                context.Case.ScheduleFollowUp(FollowUpReason.DisputeReview, reviewDate.Value, ActorType.User, context.NowUtc);
                 context.Audit(AuditActionType.FollowUpScheduled, "Wiedervorlage angelegt: Streitfall klären.");
             }
         }, cancellationToken);
@@ -246,7 +246,7 @@ public sealed class ReceivableCaseService
         => ExecuteAsync(receivableCaseId, expectedVersion, context =>
         {
             context.Case.RecordManualPayment(context.Invoice, justification, ActorType.User, context.NowUtc);
-            context.Audit(AuditActionType.ManuallyMarkedPaid, "Rechnung manuell als bezahlt erfasst, Vorgang abgeschlossen.");
+            context.Audit(AuditActionType.InvoiceMarkedPaid, "Rechnung manuell als bezahlt erfasst, Vorgang abgeschlossen.");
         }, cancellationToken);
 
     private static void EnsureInvoiceOpen(Invoice invoice)

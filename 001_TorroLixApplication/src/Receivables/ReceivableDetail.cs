@@ -10,7 +10,7 @@ namespace TorroLix.Application.Receivables;
 /// built without the case id, customer, invoice, amounts, statuses, follow-ups, timeline and
 /// version.
 /// </summary>
-public sealed record ReceivableDetail
+public sealed partial record ReceivableDetail
 {
     public required Guid ReceivableCaseId { get; init; }
     public required string CustomerName { get; init; }

@@ -33,11 +33,11 @@ public sealed record ReceivableWorkItem(
     /// <summary>
     /// Die Rechnung ist ausgeglichen.
     /// </summary>
-    public bool IsSettled => InvoiceStatus == InvoiceStatus.Settled;
+    public bool IsSettled => InvoiceStatus == InvoiceStatus.Paid;
 
     /// <summary>
     /// Der Vorgang ist geschlossen, die Rechnung aber nicht ausgeglichen.
     /// </summary>
     public bool IsClosedWithOpenAmount =>
-        CaseStatus == ReceivableStatus.Closed && InvoiceStatus != InvoiceStatus.Settled;
+        CaseStatus == ReceivableStatus.Closed && InvoiceStatus != InvoiceStatus.Paid;
 }

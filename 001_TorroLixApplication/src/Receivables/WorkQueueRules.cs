@@ -8,16 +8,12 @@ internal static partial class WorkQueueRules
     /// <summary>Die Arbeitsart einer Vorgangsreihenfolge — je kleiner, desto dringender.</summary>
     private static readonly ReceivableActionType[] ActionOrder =
     [
-        ReceivableActionType.DisputedMonitoring,
-        ReceivableActionType.CloseCase,
-        ReceivableActionType.SettlePaid,
-        ReceivableActionType.MonitorPromise,
-        ReceivableActionType.SendReminder,
-        ReceivableActionType.PrepareManualCall,
-        ReceivableActionType.MonitorWithoutAction,
-        ReceivableActionType.ResolveExternalConflict,
-        ReceivableActionType.VerifySource,
-        ReceivableActionType.Inactive
+        ReceivableActionType.ResolveDispute,
+        ReceivableActionType.ReviewRequired,
+        ReceivableActionType.FollowUpPaymentPromise,
+        ReceivableActionType.PrepareReminder,
+        ReceivableActionType.ReviewMissingFromSource,
+        ReceivableActionType.NoAction
     ];
 
     /// <summary>Wendet die Domain-Regeln auf den Arbeitsstand einer Forderung an.</summary>
@@ -29,11 +25,10 @@ internal static partial class WorkQueueRules
         // The proposal comes from the domain workflow; DaysOverdue on the item is taken from it,
         // not recomputed here.
         var proposal = ReceivableWorkflow.Evaluate(ToFacts(record), today, settings);
-        // A cancelled invoice is never flagged as a source problem, even if it is missing from the
-        // source or the case is marked SourceMissing.
-        var sourceProblem = record.InvoiceStatus != Domain.Invoices.InvoiceStatus.Cancelled
-            && (record.MissingFromSourceSinceUtc is not null
-                || record.CaseStatus == Domain.Receivables.ReceivableStatus.SourceMissing);
+        // A paid invoice is never flagged as a source problem, even if it is missing from the
+        // source.
+        var sourceProblem = record.InvoiceStatus != Domain.Invoices.InvoiceStatus.Paid
+            && record.MissingFromSourceSinceUtc is not null;
 
         // The next open follow-up is the one with the earliest due date; MinBy yields null when
         // there are none.
@@ -59,7 +54,7 @@ internal static partial class WorkQueueRules
             WorkQueueFilter.All => true,
             WorkQueueFilter.DueToday => item.Proposal.IsDueOn(today),
             WorkQueueFilter.Overdue => !item.IsSettled && item.DaysOverdue > 0,
-            WorkQueueFilter.PaymentPromises => item.CaseStatus == Domain.Receivables.ReceivableStatus.PromiseToPay,
+            WorkQueueFilter.PaymentPromises => item.CaseStatus == Domain.Receivables.ReceivableStatus.PaymentPromised,
             WorkQueueFilter.Disputes => item.CaseStatus == Domain.Receivables.ReceivableStatus.Disputed,
             WorkQueueFilter.Reviews => item.HasReviewFlag,
             _ => throw new ArgumentOutOfRangeException(nameof(filter), filter, "Unbekannter Filter.")

@@ -203,7 +203,7 @@ internal sealed class ImportExecutor
                 var summary = $"Im vollständigen OP-Bestand ({_sourceName}) nicht enthalten – bitte prüfen. "
                               + "Kein Zahlungsnachweis; Status unverändert.";
                 cases[invoice.Id].RecordMissingFromSourceSnapshot(summary, _now);
-                Audit(AuditActionType.InvoiceMarkedMissingFromSource, InvoiceEntity, invoice.Id,
+                Audit(AuditActionType.InvoiceMissingFromSnapshot, InvoiceEntity, invoice.Id,
                     $"Rechnung {invoice.InvoiceNumber}: {summary}");
             }
         }

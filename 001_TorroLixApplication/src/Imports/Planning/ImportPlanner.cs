@@ -1,5 +1,4 @@
 using System.Text;
-using TorroLix.Application.Imports.Execution;
 using TorroLix.Domain.Common;
 using TorroLix.Domain.Customers;
 using TorroLix.Domain.Imports;
@@ -184,7 +183,7 @@ internal static partial class ImportPlanner
             ResolveInvoices();
 
             // Phase 4: Nicht identifizierte Bestandsrechnungen (reine Prüfung, siehe Plan).
-            if (_input.Mode == ImportMode.Full)
+            if (_input.Mode == ImportMode.CompleteOpenItemsSnapshot)
             {
                 DetectMissingInvoices();
             }
@@ -925,19 +924,19 @@ internal static partial class ImportPlanner
             List<ImportPreviewRow> all = [.. rowsFromFile, .. _previewRows];
 
             ImportBatchCounts counts = new(
-                RecordsRead: _input.ReadResult.RecordsRead,
-                RecordsValid: rowsFromFile.Count(r => r.Action is ImportRowAction.NewInvoice or ImportRowAction.UpdatedInvoice
+                RowsRead: _input.ReadResult.RecordsRead,
+                RowsProcessed: rowsFromFile.Count(r => r.Action is ImportRowAction.NewInvoice or ImportRowAction.UpdatedInvoice
                     or ImportRowAction.MarkPaid or ImportRowAction.Unchanged or ImportRowAction.DuplicateRow),
-                CustomersCreated: newCustomers.Count,
-                CustomersUpdated: customerUpdates.Count,
-                InvoicesCreated: Count(ImportRowAction.NewInvoice),
-                InvoicesUpdated: Count(ImportRowAction.UpdatedInvoice),
+                NewCustomers: newCustomers.Count,
+                UpdatedCustomers: customerUpdates.Count,
+                NewInvoices: Count(ImportRowAction.NewInvoice),
+                UpdatedInvoices: Count(ImportRowAction.UpdatedInvoice),
                 InvoicesMarkedPaid: Count(ImportRowAction.MarkPaid),
-                InvoicesUnchanged: Count(ImportRowAction.Unchanged),
-                Duplicates: Count(ImportRowAction.DuplicateRow),
+                Unchanged: Count(ImportRowAction.Unchanged),
+                DuplicateRows: Count(ImportRowAction.DuplicateRow),
                 Conflicts: Count(ImportRowAction.Conflict),
-                Invalid: Count(ImportRowAction.Invalid),
-                MissingFromSource: _missing.Count);
+                InvalidRows: Count(ImportRowAction.Invalid),
+                MissingFromSnapshot: _missing.Count);
 
             // The token is computed from the same input the plan was built on, so applying the
             // plan later can compare it with the then current data.
@@ -973,8 +972,8 @@ internal static partial class ImportPlanner
             // Customer details appear only for rows that go through; failed rows show no customer
             // action even if the customer was resolved.
             ImportCustomerAction customerAction = customer == null || !customerRelevant ? ImportCustomerAction.None
-                : customer.Kind == CustomerResolutionKind.New ? ImportCustomerAction.New
-                : customer.HasUpdate ? ImportCustomerAction.Updated : ImportCustomerAction.Existing;
+                : customer.Kind == CustomerResolutionKind.New ? ImportCustomerAction.NewCustomer
+                : customer.HasUpdate ? ImportCustomerAction.UpdatedCustomer : ImportCustomerAction.Existing;
 
             var messages = new List<string> { row.Message };
             if (customerRelevant && customer != null)
