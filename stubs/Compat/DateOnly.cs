@@ -54,6 +54,13 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, I
         return ok;
     }
 
+    public static bool TryParseExact(string? s, string[] formats, IFormatProvider? provider, DateTimeStyles style, out DateOnly result)
+    {
+        var ok = DateTime.TryParseExact(s, formats, provider, style, out var parsed) && parsed.TimeOfDay == TimeSpan.Zero;
+        result = ok ? FromDateTime(parsed) : default;
+        return ok;
+    }
+
     public int CompareTo(DateOnly other) => _dayNumber.CompareTo(other._dayNumber);
 
     public int CompareTo(object? obj) => obj is DateOnly other ? CompareTo(other) : 1;

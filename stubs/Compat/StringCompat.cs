@@ -1,4 +1,4 @@
-// Stub (platform compatibility): string and StringBuilder members of .NET Core 2.0+ / .NET 6+ that
+// Stub (platform compatibility): string, StringBuilder and Path members of .NET Core 2.0+ / .NET 6+ that
 // .NET Framework 4.8 lacks. Only the call forms the TorroLix sources use are present.
 using System.Globalization;
 using System.Text;
@@ -40,4 +40,17 @@ public static class StringCompat
     /// <summary>StringBuilder.AppendLine(IFormatProvider, interpolated string) of .NET 6.</summary>
     public static StringBuilder AppendLine(this StringBuilder builder, IFormatProvider? provider, FormattableString text)
         => builder.AppendLine(text.ToString(provider ?? CultureInfo.CurrentCulture));
+}
+
+public static class PathCompat
+{
+    extension(System.IO.Path)
+    {
+        /// <summary>Path.IsPathFullyQualified of .NET Core 2.1: rooted, and on Windows with a drive or UNC prefix.</summary>
+        public static bool IsPathFullyQualified(string path)
+            => System.IO.Path.DirectorySeparatorChar == '/'
+                ? path.StartsWith("/", StringComparison.Ordinal)
+                : path.Length >= 3 && path[1] == ':' && (path[2] == '\\' || path[2] == '/')
+                  || path.StartsWith(@"\\", StringComparison.Ordinal);
+    }
 }

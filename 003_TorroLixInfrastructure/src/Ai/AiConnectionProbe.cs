@@ -20,10 +20,10 @@ internal static class AiConnectionProbe
             SystemInstructions = "Verbindungstest von TorroLix. Es gibt keinen fachlichen Inhalt. " +
                 "Antworte kurz im vorgegebenen JSON-Format.",
             UntrustedContent = "Verbindungstest – keine Kundendaten.",
-            OutputSchemaName = taskType == AiTaskType.MessageClassification
+            OutputSchemaName = taskType == AiTaskType.Classification
                 ? "torrolix_classification"
                 : "torrolix_draft_reply",
-            OutputSchemaJson = taskType == AiTaskType.MessageClassification
+            OutputSchemaJson = taskType == AiTaskType.Classification
                 ? """
                   {
                     "type": "object",

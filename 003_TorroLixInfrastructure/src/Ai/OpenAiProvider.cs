@@ -38,7 +38,7 @@ internal sealed class OpenAiProvider : IAiProvider
         _logger = logger;
     }
 
-    public AiProviderType ProviderType => AiProviderType.OpenAi;
+    public AiProviderType ProviderType => AiProviderType.OpenAI;
 
     /// <summary>
     /// The model id comes from the shared catalog, so it matches what CompleteAsync sends for the
@@ -68,7 +68,7 @@ internal sealed class OpenAiProvider : IAiProvider
         var response = await _transport.SendAsync(
             httpClient,
             () => CreateRequest(HttpMethod.Post, new Uri("v1/responses", UriKind.Relative), apiKey, body),
-            AiProviderType.OpenAi,
+            AiProviderType.OpenAI,
             request.TaskType.ToString(),
             profile.Timeout,
             cancellationToken).ConfigureAwait(false);
@@ -79,7 +79,7 @@ internal sealed class OpenAiProvider : IAiProvider
         {
             // Auch Transportfehler sind pauschalierte Status — nie Rohtext weiterreichen.
             return AiCompletionResult.Failure(response.Status == AiCallStatus.Success
-                ? AiCallStatus.MalformedResponse
+                ? AiCallStatus.InvalidResponse
                 : response.Status);
         }
 
@@ -172,7 +172,7 @@ internal sealed class OpenAiProvider : IAiProvider
                 !root.TryGetProperty("output", out var outputEl) ||
                 outputEl.ValueKind != JsonValueKind.Array)
             {
-                return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+                return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
             }
 
             var text = new StringBuilder();
@@ -182,7 +182,7 @@ internal sealed class OpenAiProvider : IAiProvider
                     !item.TryGetProperty("type", out var typeEl) ||
                     typeEl.ValueKind != JsonValueKind.String)
                 {
-                    return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+                    return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
                 }
 
                 var itemType = typeEl.GetString();
@@ -197,7 +197,7 @@ internal sealed class OpenAiProvider : IAiProvider
                     !item.TryGetProperty("content", out var contentEl) ||
                     contentEl.ValueKind != JsonValueKind.Array)
                 {
-                    return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+                    return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
                 }
 
                 foreach (var part in contentEl.EnumerateArray())
@@ -205,21 +205,21 @@ internal sealed class OpenAiProvider : IAiProvider
                     if (part.ValueKind != JsonValueKind.Object ||
                         !part.TryGetProperty("type", out var partType))
                     {
-                        return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+                        return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
                     }
 
                     // Structured-Output-Verstoss bzw. Policy-Ablehnung (Anhang C F3):
                     // kein Fail-Open, kein Rohtext.
                     if (string.Equals(partType.GetString(), "refusal", StringComparison.Ordinal))
                     {
-                        return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+                        return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
                     }
 
                     if (!string.Equals(partType.GetString(), "output_text", StringComparison.Ordinal) ||
                         !part.TryGetProperty("text", out var textEl) ||
                         textEl.ValueKind != JsonValueKind.String)
                     {
-                        return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+                        return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
                     }
 
                     // Several output_text parts are concatenated in order with no separator, e.g.
@@ -231,16 +231,16 @@ internal sealed class OpenAiProvider : IAiProvider
             // A completed response with only reasoning items, or message parts with empty text,
             // yields nothing usable and counts as malformed rather than an empty success.
             return text.Length == 0
-                ? AiCompletionResult.Failure(AiCallStatus.MalformedResponse)
+                ? AiCompletionResult.Failure(AiCallStatus.InvalidResponse)
                 : AiCompletionResult.Success(text.ToString());
         }
         catch (JsonException)
         {
-            return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+            return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
         }
         catch (InvalidOperationException)
         {
-            return AiCompletionResult.Failure(AiCallStatus.MalformedResponse);
+            return AiCompletionResult.Failure(AiCallStatus.InvalidResponse);
         }
     }
 

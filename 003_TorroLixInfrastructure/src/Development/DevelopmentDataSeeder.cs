@@ -73,7 +73,7 @@ internal sealed class DevelopmentDataSeeder(
             dueDate: today.AddDays(-21),
             originalAmount: 1890.50m, openAmount: 1890.50m,
             configure: (_, receivableCase) => receivableCase.ScheduleFollowUp(
-                FollowUpReason.InvoiceWasRequested, today.AddDays(1),
+                FollowUpReason.General, today.AddDays(1),
                 TorroLix.Domain.Common.ActorType.System, now.AddDays(-1)));
 
         // Paid five days ago; the invoice is marked paid before the case is closed, since closing
@@ -106,7 +106,7 @@ internal sealed class DevelopmentDataSeeder(
             {
                 receivableCase.RecordDispute("Kunde bemängelt den Lieferumfang (Demo).",
                     TorroLix.Domain.Common.ActorType.System, now.AddDays(-3));
-                receivableCase.ScheduleFollowUp(FollowUpReason.DisputePendingReview,
+                receivableCase.ScheduleFollowUp(FollowUpReason.DisputeReview,
                     today.AddDays(3), TorroLix.Domain.Common.ActorType.System, now.AddDays(-2));
             });
 
@@ -124,7 +124,7 @@ internal sealed class DevelopmentDataSeeder(
             {
                 receivableCase.RecordPaymentPromise(today.AddDays(7), today,
                     TorroLix.Domain.Common.ActorType.System, now.AddDays(-4));
-                receivableCase.ScheduleFollowUp(FollowUpReason.AfterPaymentPromise,
+                receivableCase.ScheduleFollowUp(FollowUpReason.PaymentPromiseCheck,
                     today.AddDays(8), TorroLix.Domain.Common.ActorType.System,
                     now.AddDays(-4).AddMinutes(1));
             });
@@ -180,7 +180,7 @@ internal sealed class DevelopmentDataSeeder(
             });
 
         context.AuditEntries.Add(AuditEntry.Create(
-            TorroLix.Domain.Audit.AuditActionType.ApplicationStarted, "Database", null,
+            TorroLix.Domain.Audit.AuditActionType.DevelopmentDataSeeded, "Database", null,
             "Fiktive Entwicklungsdaten angelegt (nur Development).",
             TorroLix.Domain.Common.ActorType.System, now));
 

@@ -207,7 +207,7 @@ internal sealed class ImapInboxSession : IInboxSession, IAsyncDisposable
         var body = summary.TextBody ?? summary.HtmlBody;
         if (body is null)
         {
-            return Header(summary, new NormalizedContent(null, MessageContentStatus.NoTextPart), attachments, allAttachments.Count);
+            return Header(summary, new NormalizedContent(null, MessageContentStatus.NoText), attachments, allAttachments.Count);
         }
 
         // Octets is the size reported by the server (2 MiB limit); checking it before download

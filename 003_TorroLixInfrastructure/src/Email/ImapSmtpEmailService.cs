@@ -45,7 +45,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
         if (password is null)
         {
             return new MailboxConnectionTestResult(
-                EmailOperationStatus.PasswordMissing, EmailOperationStatus.PasswordMissing);
+                EmailOperationStatus.MissingCredentials, EmailOperationStatus.MissingCredentials);
         }
 
         // IMAP und SMTP sind unabhängige Tests: der Mailbox-Besitzer muss den Fehlergrund
@@ -67,7 +67,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
             .ConfigureAwait(false);
         if (password is null)
         {
-            return new InboxOpenResult(EmailOperationStatus.PasswordMissing, null);
+            return new InboxOpenResult(EmailOperationStatus.MissingCredentials, null);
         }
 
         // Die offene Verbindung wird hier angelegt und an den Aufrufer weitergereicht. Bei jedem
@@ -127,7 +127,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
         {
             // With no password no connection is attempted, so the outcome is AttemptNotStarted and
             // a retry cannot send a duplicate.
-            return new EmailSendResult(EmailSendOutcome.AttemptNotStarted, EmailOperationStatus.PasswordMissing);
+            return new EmailSendResult(EmailSendOutcome.NotSent, EmailOperationStatus.MissingCredentials);
         }
 
         // Der RFC-822-Text wird vor der ersten Netzwerkkommunikation erzeugt: ein defekter
@@ -142,7 +142,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
         }
         catch (ParseException)
         {
-            return new EmailSendResult(EmailSendOutcome.AttemptNotStarted, EmailOperationStatus.InvalidMessage);
+            return new EmailSendResult(EmailSendOutcome.NotSent, EmailOperationStatus.InvalidConfiguration);
         }
 
         var client = CreateSmtpClient();
@@ -155,7 +155,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
                 _logger.LogWarning("SMTP: Versand nicht begonnen ({Status}).", connectOutcome);
                 // Connection or login failed before any message data went out, so nothing can have
                 // been delivered.
-                return new EmailSendResult(EmailSendOutcome.AttemptNotStarted, connectOutcome);
+                return new EmailSendResult(EmailSendOutcome.NotSent, connectOutcome);
             }
 
             // The send itself runs without the caller's token; cancellation can only interrupt
@@ -206,7 +206,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
             // CancellationToken.None ensures a transfer that has started is never aborted midway,
             // which would leave its delivery state unknown.
             await client.SendAsync(message, CancellationToken.None).ConfigureAwait(false);
-            return new EmailSendResult(EmailSendOutcome.DeliveryAcknowledged, EmailOperationStatus.Success);
+            return new EmailSendResult(EmailSendOutcome.Sent, EmailOperationStatus.Success);
         }
         catch (Exception exception)
         {
@@ -379,7 +379,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
         if (!MailTransportSecurity.PreparePasswordAuthentication(
                 client.AuthenticationMechanisms, plainLoginAvailable))
         {
-            return EmailOperationStatus.NoSupportedAuthenticationMethod;
+            return EmailOperationStatus.AuthenticationMethodNotSupported;
         }
 
         return await AuthenticateAsync(
@@ -425,7 +425,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
             || !MailTransportSecurity.PreparePasswordAuthentication(
                 client.AuthenticationMechanisms, plainLoginAvailable))
         {
-            return EmailOperationStatus.NoSupportedAuthenticationMethod;
+            return EmailOperationStatus.AuthenticationMethodNotSupported;
         }
 
         return await AuthenticateAsync(client, connection.Username, password, "SMTP", cancellationToken)
@@ -457,7 +457,7 @@ internal sealed class ImapSmtpEmailService : IEmailService
             _logger.LogWarning("{Protocol}: Der Server bietet keine Anmeldung mit Passwort an.", protocol);
             // This catch must stay before the general one; otherwise Classify would turn the case
             // into TlsError.
-            return EmailOperationStatus.NoSupportedAuthenticationMethod;
+            return EmailOperationStatus.AuthenticationMethodNotSupported;
         }
         catch (Exception exception)
         {

@@ -29,10 +29,10 @@ internal static class MailErrorClassifier
 
             // TLS-Zertifikat oder Handshake-Fehler
             SslHandshakeException or System.Security.Authentication.AuthenticationException =>
-                EmailOperationStatus.TlsError,
+                EmailOperationStatus.TlsFailure,
 
             // Vom Server nicht unterstützte Option: konfigurationsbedingt
-            NotSupportedException => EmailOperationStatus.TlsError,
+            NotSupportedException => EmailOperationStatus.TlsFailure,
 
             TimeoutException => EmailOperationStatus.Timeout,
 
@@ -51,7 +51,7 @@ internal static class MailErrorClassifier
             ServiceNotConnectedException => EmailOperationStatus.ConnectionFailed,
 
             // Befehl vom Server abgelehnt
-            CommandException => EmailOperationStatus.SendRejected,
+            CommandException => EmailOperationStatus.ServerRejected,
 
             // Unerwartete oder unvollständige Serverantwort
             ProtocolException => EmailOperationStatus.ProtocolError,
@@ -70,7 +70,7 @@ internal static class MailErrorClassifier
         // SmtpCommandException is checked first; every other exception, CommandException types
         // included, goes to Classify as unconfirmed.
         return exception is SmtpCommandException
-            ? new EmailSendResult(EmailSendOutcome.AttemptNotStarted, EmailOperationStatus.SendRejected)
-            : new EmailSendResult(EmailSendOutcome.DeliveryUnconfirmed, Classify(exception));
+            ? new EmailSendResult(EmailSendOutcome.NotSent, EmailOperationStatus.ServerRejected)
+            : new EmailSendResult(EmailSendOutcome.Unknown, Classify(exception));
     }
 }

@@ -20,7 +20,7 @@ internal static class MailTransportSecurity
     /// </summary>
     public static SecureSocketOptions ToSocketOptions(MailSecurityMode mode) => mode switch
     {
-        MailSecurityMode.ImplicitTls => SecureSocketOptions.SslOnConnect,
+        MailSecurityMode.SslOnConnect => SecureSocketOptions.SslOnConnect,
         MailSecurityMode.StartTls => SecureSocketOptions.StartTls,
         _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, "Unbekannter Verschlüsselungsmodus."),
     };

@@ -20,19 +20,19 @@ internal static class MimeTextNormalizer
         // consulted and the result is Missing.
         if (plain is not null) return FromText(plain.Text);
         if (html is not null) return FromHtml(html.Text);
-        return new NormalizedContent(null, MessageContentStatus.Missing);
+        return new NormalizedContent(null, MessageContentStatus.NoText);
     }
 
     public static NormalizedContent FromText(string? text)
     {
         var normalized = MessageText.MultiLine(text);
         if (normalized is null)
-            return new NormalizedContent(null, MessageContentStatus.Missing);
+            return new NormalizedContent(null, MessageContentStatus.NoText);
 
         // Exactly 100,000 characters still counts as Full; only longer text is cut and marked
         // Truncated.
         return normalized.Length <= 100_000
-            ? new NormalizedContent(normalized, MessageContentStatus.Full)
+            ? new NormalizedContent(normalized, MessageContentStatus.Complete)
             : new NormalizedContent(
                 MessageText.Truncate(normalized, 100_000),
                 MessageContentStatus.Truncated);
@@ -41,7 +41,7 @@ internal static class MimeTextNormalizer
     public static NormalizedContent FromHtml(string? html)
     {
         if (string.IsNullOrEmpty(html))
-            return new NormalizedContent(null, MessageContentStatus.Missing);
+            return new NormalizedContent(null, MessageContentStatus.NoText);
 
         // Übergroße HTML-Eingaben liegen über der Textgrenze. Vor der Tokenisierung abschneiden,
         // damit der Aufwand begrenzt bleibt; ein vollständiges Ergebnis wird danach als Truncated gemeldet.
@@ -52,7 +52,7 @@ internal static class MimeTextNormalizer
         var normalized = FromText(text);
         // A cut input whose text still fits the limit would otherwise report Full although content
         // was dropped; already Truncated or Missing results pass through unchanged.
-        return htmlWasTruncated && normalized.Status == MessageContentStatus.Full
+        return htmlWasTruncated && normalized.Status == MessageContentStatus.Complete
             ? normalized with { Status = MessageContentStatus.Truncated }
             : normalized;
     }

@@ -38,7 +38,7 @@ internal sealed class EfCommunicationQueries : ICommunicationQueries
         query = filter switch
         {
             CommunicationFilter.All => query,
-            CommunicationFilter.Inbox => query.Where(m => m.Direction == CommunicationDirection.Inbound && m.ReceivableCaseId == null),
+            CommunicationFilter.Unassigned => query.Where(m => m.Direction == CommunicationDirection.Inbound && m.ReceivableCaseId == null),
             CommunicationFilter.Assigned => query.Where(m => m.ReceivableCaseId != null),
             CommunicationFilter.Inbound => query.Where(m => m.Direction == CommunicationDirection.Inbound),
             CommunicationFilter.Outbound => query.Where(m => m.Direction == CommunicationDirection.Outbound),
@@ -167,11 +167,12 @@ internal sealed class EfCommunicationQueries : ICommunicationQueries
             : null;
 
         // A message needs review if its delivery can be resolved, if its content status is
-        // Fetched, MissingMetadata, Deferred or Failed, or if it is still unassigned after an
-        // ambiguous correlation. An ambiguous reason on an assigned message does not count.
+        // Truncated, TooLarge or Unreadable, or if it is still unassigned after an ambiguous
+        // correlation. An ambiguous reason on an assigned message does not count.
         bool needsReview = CanResolve(row.DeliveryStatus, row.UpdatedAtUtc, nowUtc)
-            || row.ContentStatus is MessageContentStatus.Fetched or MessageContentStatus.MissingMetadata or MessageContentStatus.Deferred or MessageContentStatus.Failed
-            || (row.CaseId is null && row.CorrelationReason == MailCorrelationReason.Ambiguous);
+            || row.ContentStatus is MessageContentStatus.Truncated or MessageContentStatus.TooLarge or MessageContentStatus.Unreadable
+            || (row.CaseId is null && row.CorrelationReason is MailCorrelationReason.AmbiguousThread or MailCorrelationReason.AmbiguousInvoiceNumber
+                or MailCorrelationReason.SenderHasMultipleOpenCases or MailCorrelationReason.SenderMatchesMultipleCustomers);
 
         return new CommunicationListItem
         {

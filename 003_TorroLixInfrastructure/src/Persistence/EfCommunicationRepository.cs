@@ -97,7 +97,7 @@ internal sealed class EfCommunicationRepository(TorroLixDbContext context) : ICo
     {
         var ids = internetMessageIds.ToList();
         // Failed or draft outbound messages are excluded, so only mail that was sent, is being
-        // sent, or was cancelled can link a reply to its case.
+        // sent, or has an unclear outcome can link a reply to its case.
         var rows = await context.CommunicationMessages
             .Where(m => m.Direction == CommunicationDirection.Outbound
                         && m.InternetMessageId != null
@@ -105,7 +105,7 @@ internal sealed class EfCommunicationRepository(TorroLixDbContext context) : ICo
                         && ids.Contains(m.InternetMessageId)
                         && (m.DeliveryStatus == OutboundDeliveryStatus.Sending
                             || m.DeliveryStatus == OutboundDeliveryStatus.Sent
-                            || m.DeliveryStatus == OutboundDeliveryStatus.Cancelled))
+                            || m.DeliveryStatus == OutboundDeliveryStatus.DeliveryUnknown))
             .Select(m => new { m.InternetMessageId, m.ReceivableCaseId })
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -119,7 +119,7 @@ internal sealed class EfCommunicationRepository(TorroLixDbContext context) : ICo
             .ToDictionary(g => g.Key, g => g.First().ReceivableCaseId!.Value, StringComparer.Ordinal);
     }
 
-    public async Task<(IReadOnlyList<CorrelationCustomer> Customers, IReadOnlyList<CorrelationCase> Cases)>
+    public async Task<(IReadOnlyList<CorrelationCustomer> CustomerContacts, IReadOnlyList<CorrelationCase> CaseContacts)>
         GetCorrelationDataAsync(CancellationToken cancellationToken)
     {
         // Customers without an e-mail address can't be matched against a sender, so they are

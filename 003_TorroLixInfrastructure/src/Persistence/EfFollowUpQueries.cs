@@ -103,7 +103,7 @@ internal sealed class EfFollowUpQueries : IFollowUpQueries
                 r.CompletedAtUtc,
                 r.CustomerName,
                 r.InvoiceNumber,
-                new Money(r.OpenAmount, r.Currency),
+                new Money(r.OpenAmount.Amount, r.Currency),
                 r.InvoiceStatus,
                 r.CaseStatus))
             .ToList();

@@ -36,7 +36,7 @@ internal static partial class SqliteBackup
     /// erst danach den endgültigen Dateinamen. Die Prüfung erfolgt über die Datei selbst, nicht über eine noch nicht
     /// geflushte Backup-Verbindung.
     /// </summary>
-    public static (string Path, string LastMigration) WriteVerifiedBackup(
+    public static (string BackupPath, string LastMigration) WriteVerifiedBackup(
         SqliteConnection source, string directory, DateTimeOffset utcNow, string suffix)
     {
         ArgumentNullException.ThrowIfNull(source);

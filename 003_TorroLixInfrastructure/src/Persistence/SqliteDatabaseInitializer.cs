@@ -187,7 +187,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
                     // With the default timeout of 2 minutes and a 250 ms poll, this happens after
                     // roughly 480 failed attempts.
                     throw new DatabaseInitializationException(
-                        DatabaseInitializationFailure.StartupContention,
+                        DatabaseInitializationFailure.DatabaseBusy,
                         "Die lokale Datenbank wird gerade von einer anderen TorroLix-Instanz vorbereitet.", exception);
                 }
 
@@ -208,7 +208,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
                 // reported as an unwritable folder, not as contention.
                 _logger.LogError(exception, "Die Sperrdatei der Datenbankvorbereitung ist nicht verfügbar.");
                 throw new DatabaseInitializationException(
-                    DatabaseInitializationFailure.ReadOnly,
+                    DatabaseInitializationFailure.StorageUnavailable,
                     "Der lokale Datenordner ist nicht beschreibbar.", exception);
             }
         }
@@ -314,7 +314,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
         {
             _logger.LogError("Die Datenbank enthält Migrationen, die dieser Programmversion unbekannt sind.");
             throw new DatabaseInitializationException(
-                DatabaseInitializationFailure.NewerDatabase,
+                DatabaseInitializationFailure.DatabaseNewerThanApplication,
                 "Die lokale Datenbank wurde mit einer neueren Programmversion erstellt.", null);
         }
 
@@ -347,7 +347,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
         {
             _logger.LogError("Die lokale Datenbankdatei ist schreibgeschützt.");
             throw new DatabaseInitializationException(
-                DatabaseInitializationFailure.ReadOnly, "Die lokale Datenbankdatei ist schreibgeschützt.", null);
+                DatabaseInitializationFailure.StorageUnavailable, "Die lokale Datenbankdatei ist schreibgeschützt.", null);
         }
     }
 
@@ -363,7 +363,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
         {
             _logger.LogError(exception, "Der lokale Datenordner konnte nicht angelegt werden.");
             throw new DatabaseInitializationException(
-                DatabaseInitializationFailure.ReadOnly, "Der lokale Datenordner konnte nicht angelegt werden.", exception);
+                DatabaseInitializationFailure.StorageUnavailable, "Der lokale Datenordner konnte nicht angelegt werden.", exception);
         }
     }
 }

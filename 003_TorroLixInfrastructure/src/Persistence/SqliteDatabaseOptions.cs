@@ -33,6 +33,7 @@ internal static class SqliteDatabaseOptions
         // context built with these options.
         options
             .UseSqlite(CreateConnectionString(locations.DatabaseFilePath))
+            .ReplaceService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsSqlGenerator, SqliteRebuildMigrationsSqlGenerator>()
             .AddInterceptors(new SqliteClockFunctions(clock));
     }
 }

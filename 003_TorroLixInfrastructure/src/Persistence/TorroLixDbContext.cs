@@ -28,6 +28,8 @@ public sealed class TorroLixDbContext : DbContext
 
     internal DbSet<ReceivableCase> ReceivableCases => Set<ReceivableCase>();
 
+    internal DbSet<FollowUp> FollowUps => Set<FollowUp>();
+
     internal DbSet<TorroLix.Domain.Communications.CommunicationMessage> CommunicationMessages => Set<TorroLix.Domain.Communications.CommunicationMessage>();
 
     internal DbSet<TorroLix.Domain.Communications.CommunicationDraft> CommunicationDrafts => Set<TorroLix.Domain.Communications.CommunicationDraft>();
@@ -56,9 +58,14 @@ public sealed class TorroLixDbContext : DbContext
         // Picks up every entity type configuration in this assembly, so new mappings need no
         // registration here.
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(TorroLixDbContext).Assembly);
+
+        // EF Core 3.1 has no ConfigureConventions hook; the conventions apply after the mappings.
+        var conventions = new ModelConfigurationBuilder();
+        ConfigureConventions(conventions);
+        conventions.ApplyTo(modelBuilder);
     }
 
-    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    private static void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
         ArgumentNullException.ThrowIfNull(configurationBuilder);
 

@@ -34,7 +34,7 @@ public sealed class CommunicationMessage
     /// <summary>Aussagekräftige Anzeige für eine eingehende Nachricht ohne auslesbare Senderadresse.</summary>
     public const string UnknownSender = "(unbekannter Absender)";
 
-    private readonly List<CommunicationAttachment> _attachments = [];
+    private List<CommunicationAttachment> _attachments = [];
 
     private CommunicationMessage()
     {

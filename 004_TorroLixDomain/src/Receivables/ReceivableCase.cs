@@ -13,8 +13,9 @@ namespace TorroLix.Domain.Receivables;
 /// </remarks>
 public sealed class ReceivableCase
 {
-    private readonly List<FollowUp> _followUps = [];
-    private readonly List<CaseEvent> _events = [];
+    // Not readonly: EF Core 3.1 under Mono cannot set read-only backing fields.
+    private List<FollowUp> _followUps = [];
+    private List<CaseEvent> _events = [];
 
     private ReceivableCase() { }
 

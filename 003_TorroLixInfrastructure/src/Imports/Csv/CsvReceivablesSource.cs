@@ -31,7 +31,7 @@ internal sealed class CsvReceivablesSource : IReceivablesSource
         SourceName = Path.GetFileName(filePath);
     }
 
-    public ReceivablesSourceType SourceType => ReceivablesSourceType.CsvDatei;
+    public ReceivablesSourceType SourceType => ReceivablesSourceType.Csv;
 
     public string SourceName { get; }
 
@@ -152,13 +152,13 @@ internal sealed class CsvReceivablesSource : IReceivablesSource
 
             // Gelesen wird nicht per &&-Verkettung, die beim ersten Fehlbefund aussteigt: jede Spalte wird wirklich
             // gelesen.
-            var customerName = Required(ImportField.Debitorname);
-            var invoiceNumber = Required(ImportField.Rechnungsnummer);
-            var dueDate = RequiredDate(ImportField.Faelligkeitsdatum);
-            var openAmount = RequiredAmount(ImportField.OffenerBetrag);
-            var invoiceDate = OptionalDate(ImportField.Rechnungsdatum);
-            var originalAmount = OptionalAmount(ImportField.UrspruenglicherBetrag);
-            var currency = Optional(ImportField.Waehrung);
+            var customerName = Required(ImportField.CustomerName);
+            var invoiceNumber = Required(ImportField.InvoiceNumber);
+            var dueDate = RequiredDate(ImportField.DueDate);
+            var openAmount = RequiredAmount(ImportField.OpenAmount);
+            var invoiceDate = OptionalDate(ImportField.InvoiceDate);
+            var originalAmount = OptionalAmount(ImportField.OriginalAmount);
+            var currency = Optional(ImportField.Currency);
             var currencyIsProfileDefault = false;
             // The profile currency is used only when the cell is empty or unmapped, and the flag
             // records this.
@@ -194,10 +194,10 @@ internal sealed class CsvReceivablesSource : IReceivablesSource
             {
                 SourceRecordReference = Reference,
                 SourceLineNumber = _record.LineNumber,
-                ExternalCustomerId = Optional(ImportField.DebitorId),
+                ExternalCustomerId = Optional(ImportField.ExternalCustomerId),
                 CustomerName = customerName!,
-                CustomerEmail = Optional(ImportField.E_MailAdresse),
-                ExternalInvoiceId = Optional(ImportField.RechnungsId),
+                CustomerEmail = Optional(ImportField.CustomerEmail),
+                ExternalInvoiceId = Optional(ImportField.ExternalInvoiceId),
                 InvoiceNumber = invoiceNumber!,
                 InvoiceDate = invoiceDate,
                 DueDate = dueDate!.Value,
@@ -205,7 +205,7 @@ internal sealed class CsvReceivablesSource : IReceivablesSource
                 OpenAmount = openAmount!.Value,
                 Currency = currency,
                 CurrencyIsProfileDefault = currencyIsProfileDefault,
-                SourceStatus = Optional(ImportField.Status),
+                SourceStatus = Optional(ImportField.SourceStatus),
             };
             return true;
         }
@@ -217,9 +217,9 @@ internal sealed class CsvReceivablesSource : IReceivablesSource
             return new SourceRecordError(Reference, field, message)
             {
                 SourceLineNumber = _record.LineNumber,
-                RawExternalInvoiceId = Optional(ImportField.RechnungsId),
-                RawInvoiceNumber = Optional(ImportField.Rechnungsnummer),
-                RawCustomerName = Optional(ImportField.Debitorname),
+                RawExternalInvoiceId = Optional(ImportField.ExternalInvoiceId),
+                RawInvoiceNumber = Optional(ImportField.InvoiceNumber),
+                RawCustomerName = Optional(ImportField.CustomerName),
             };
         }
 

@@ -30,7 +30,7 @@ internal static partial class CsvValueParser
         if (!(format switch
         {
             CsvNumberFormat.German => GermanAmount().IsMatch(trimmed),
-            CsvNumberFormat.English => InvariantAmount().IsMatch(trimmed),
+            CsvNumberFormat.Invariant => InvariantAmount().IsMatch(trimmed),
             _ => false,
         }))
         {
@@ -84,7 +84,7 @@ internal static partial class CsvValueParser
         return format switch
         {
             CsvNumberFormat.German => "deutsch, z. B. 1.234,56",
-            CsvNumberFormat.English => "englisch, z. B. 1,234.56",
+            CsvNumberFormat.Invariant => "englisch, z. B. 1,234.56",
             _ => format.ToString(),
         };
     }
