@@ -23,7 +23,7 @@ internal static class DisplayTexts
     {
         ReceivableStatus.Active => "Aktiv",
         ReceivableStatus.Disputed => "Streitfall",
-        ReceivableStatus.PromiseToPay => "Zahlungsversprechen",
+        ReceivableStatus.PaymentPromised => "Zahlungsversprechen",
         ReceivableStatus.Closed => "Abgeschlossen",
         _ => status.ToString()
     };
@@ -38,30 +38,30 @@ internal static class DisplayTexts
     public static string For(CaseEventType type) => type switch
     {
         CaseEventType.CaseCreated => "Vorgang angelegt",
-        CaseEventType.DisputeMarked => "Streitfall",
-        CaseEventType.PromiseRecorded => "Zahlungsversprechen",
-        CaseEventType.Reactivated => "Wiederaufnahme",
+        CaseEventType.DisputeRecorded => "Streitfall",
+        CaseEventType.PaymentPromiseRecorded => "Zahlungsversprechen",
+        CaseEventType.Resumed => "Wiederaufnahme",
         CaseEventType.FollowUpCreated => "Wiedervorlage angelegt",
         CaseEventType.FollowUpCompleted => "Wiedervorlage erledigt",
-        CaseEventType.InvoicePaidDetected => "Bezahlt",
-        CaseEventType.ManualChange => "Manuelle Änderung",
-        CaseEventType.ImportUpdated => "Import: Daten aktualisiert",
-        CaseEventType.ImportMissing => "Import: fehlt im OP-Bestand",
+        CaseEventType.MarkedPaid => "Bezahlt",
+        CaseEventType.ManualOverride => "Manuelle Änderung",
+        CaseEventType.SourceDataUpdated => "Import: Daten aktualisiert",
+        CaseEventType.MissingFromSourceSnapshot => "Import: fehlt im OP-Bestand",
         CaseEventType.DisputeResolved => "Streitfall geklärt",
-        CaseEventType.PromiseEnded => "Zahlungsversprechen beendet",
-        CaseEventType.Communication => "E-Mail eingegangen",
+        CaseEventType.PaymentPromiseEnded => "Zahlungsversprechen beendet",
+        CaseEventType.CommunicationReceived => "E-Mail eingegangen",
         CaseEventType.CommunicationAssigned => "E-Mail zugeordnet",
         CaseEventType.CommunicationUnassigned => "E-Mail-Zuordnung entfernt",
-        CaseEventType.EmailSent => "E-Mail versendet",
-        CaseEventType.EmailSendUncertain => "E-Mail: Versand unklar",
-        CaseEventType.EmailSendFailed => "E-Mail nicht versendet",
+        CaseEventType.CommunicationSent => "E-Mail versendet",
+        CaseEventType.CommunicationDeliveryUnknown => "E-Mail: Versand unklar",
+        CaseEventType.CommunicationNotSent => "E-Mail nicht versendet",
         CaseEventType.FollowUpRescheduled => "Wiedervorlage verschoben",
         _ => type.ToString()
     };
 
     public static string For(FollowUpReason reason) => reason switch
     {
-        FollowUpReason.PaymentPromiseDue => "Zahlungsversprechen prüfen",
+        FollowUpReason.PaymentPromiseCheck => "Zahlungsversprechen prüfen",
         FollowUpReason.DisputeReview => "Streitfall klären",
         FollowUpReason.General => "Allgemein",
         _ => reason.ToString()
@@ -73,7 +73,7 @@ internal static class DisplayTexts
         WorkflowQueries.FollowUpWorkListFilter.Overdue => "Überfällig",
         WorkflowQueries.FollowUpWorkListFilter.Today => "Heute",
         WorkflowQueries.FollowUpWorkListFilter.Upcoming => "Kommend",
-        WorkflowQueries.FollowUpWorkListFilter.Closed => "Erledigt / Entfallen",
+        WorkflowQueries.FollowUpWorkListFilter.Done => "Erledigt / Entfallen",
         WorkflowQueries.FollowUpWorkListFilter.All => "Alle",
         _ => filter.ToString()
     };
@@ -87,7 +87,7 @@ internal static class DisplayTexts
         WorkflowQueries.FollowUpDueState.Overdue => "Überfällig",
         WorkflowQueries.FollowUpDueState.Today => "Heute",
         WorkflowQueries.FollowUpDueState.Upcoming => "Kommend",
-        WorkflowQueries.FollowUpDueState.Closed => status == FollowUpStatus.Cancelled ? "Entfallen" : "Erledigt",
+        WorkflowQueries.FollowUpDueState.Done => status == FollowUpStatus.Cancelled ? "Entfallen" : "Erledigt",
         _ => state.ToString()
     };
 
@@ -100,18 +100,18 @@ internal static class DisplayTexts
         CollectionBlockReason.InvoicePaid => "Keine – Rechnung bezahlt",
         CollectionBlockReason.CaseClosed => "Keine – Vorgang abgeschlossen",
         CollectionBlockReason.Disputed => "Pausiert – Streitfall",
-        CollectionBlockReason.PromiseActive => "Pausiert – Zahlungsversprechen",
+        CollectionBlockReason.PaymentPromiseActive => "Pausiert – Zahlungsversprechen",
         _ => reason.ToString()
     };
 
     public static string For(ReceivableActionType action) => action switch
     {
-        ReceivableActionType.None => "Keine Aktion",
-        ReceivableActionType.Review => "Prüfen",
-        ReceivableActionType.PreparePaymentReminder => "Zahlungserinnerung vorbereiten",
-        ReceivableActionType.FollowUpPromise => "Zahlungsversprechen nachfassen",
+        ReceivableActionType.NoAction => "Keine Aktion",
+        ReceivableActionType.ReviewRequired => "Prüfen",
+        ReceivableActionType.PrepareReminder => "Zahlungserinnerung vorbereiten",
+        ReceivableActionType.FollowUpPaymentPromise => "Zahlungsversprechen nachfassen",
         ReceivableActionType.ResolveDispute => "Streitfall klären",
-        ReceivableActionType.CheckMissing => "Fehlen im OP-Bestand prüfen",
+        ReceivableActionType.ReviewMissingFromSource => "Fehlen im OP-Bestand prüfen",
         _ => action.ToString()
     };
 
@@ -120,7 +120,7 @@ internal static class DisplayTexts
     /// </summary>
     public static string For(WorkPriority priority) => priority switch
     {
-        WorkPriority.ReviewRequired => "Prüfung (kritisch)",
+        WorkPriority.CriticalReview => "Prüfung (kritisch)",
         WorkPriority.High => "Hoch",
         WorkPriority.Normal => "Normal",
         WorkPriority.Low => "Niedrig",
@@ -132,12 +132,12 @@ internal static class DisplayTexts
     /// </summary>
     public static string For(WorkflowQueries.WorkQueueFilter filter) => filter switch
     {
-        WorkflowQueries.WorkQueueFilter.Actionable => "Alle",
-        WorkflowQueries.WorkQueueFilter.Today => "Heute zu bearbeiten",
+        WorkflowQueries.WorkQueueFilter.All => "Alle",
+        WorkflowQueries.WorkQueueFilter.DueToday => "Heute zu bearbeiten",
         WorkflowQueries.WorkQueueFilter.Overdue => "Überfällig",
-        WorkflowQueries.WorkQueueFilter.Promises => "Zahlungsversprechen",
+        WorkflowQueries.WorkQueueFilter.PaymentPromises => "Zahlungsversprechen",
         WorkflowQueries.WorkQueueFilter.Disputes => "Streitfälle",
-        WorkflowQueries.WorkQueueFilter.Review => "Prüffälle",
+        WorkflowQueries.WorkQueueFilter.Reviews => "Prüffälle",
         _ => filter.ToString()
     };
 
@@ -152,18 +152,18 @@ internal static class DisplayTexts
         // one day is subtracted: a DueDate of 11.03. displays "bis 10.03.".
         return proposal.Reason switch
         {
-            ActionReason.InvoicePaidNoAction => "Rechnung bezahlt – keine Forderungsaktion",
-            ActionReason.ClosedButInvoiceOpen => "Vorgang abgeschlossen, Rechnung laut Daten aber offen – bitte prüfen",
-            ActionReason.MissingFromLatestImport => "Im letzten vollständigen OP-Import nicht mehr enthalten – prüfen (kein Zahlungsnachweis)",
-            ActionReason.DisputeReview => "Streitfall klären – keine Zahlungserinnerung",
-            ActionReason.DisputePlanned => $"Streitfall – Klärung geplant am {FormatDate(proposal.DueDate)}",
-            ActionReason.PromiseRunning => $"Zahlungsversprechen läuft bis {FormatDate(proposal.DueDate?.AddDays(-1))}",
-            ActionReason.PromiseFollowUp => $"Zahlungsversprechen überfällig (zugesagt bis {FormatDate(proposal.DueDate?.AddDays(-1))})",
+            ActionReason.InvoicePaid => "Rechnung bezahlt – keine Forderungsaktion",
+            ActionReason.ClosedWithOpenAmount => "Vorgang abgeschlossen, Rechnung laut Daten aber offen – bitte prüfen",
+            ActionReason.MissingFromSource => "Im letzten vollständigen OP-Import nicht mehr enthalten – prüfen (kein Zahlungsnachweis)",
+            ActionReason.DisputeOpen => "Streitfall klären – keine Zahlungserinnerung",
+            ActionReason.DisputeReviewScheduled => $"Streitfall – Klärung geplant am {FormatDate(proposal.DueDate)}",
+            ActionReason.PaymentPromiseActive => $"Zahlungsversprechen läuft bis {FormatDate(proposal.DueDate?.AddDays(-1))}",
+            ActionReason.PaymentPromiseOverdue => $"Zahlungsversprechen überfällig (zugesagt bis {FormatDate(proposal.DueDate?.AddDays(-1))})",
             ActionReason.NotYetDue => "Noch nicht fällig",
             ActionReason.DueToday => "Heute fällig – noch nicht überfällig",
-            ActionReason.WithinGrace => $"Seit {Days(proposal.DaysOverdue)} überfällig – innerhalb der Kulanz (Erinnerung ab {FormatDate(proposal.DueDate)})",
+            ActionReason.WithinGracePeriod => $"Seit {Days(proposal.DaysOverdue)} überfällig – innerhalb der Kulanz (Erinnerung ab {FormatDate(proposal.DueDate)})",
             ActionReason.FollowUpDue => "Wiedervorlage fällig",
-            ActionReason.OverdueDefault => $"Rechnung seit {Days(proposal.DaysOverdue)} überfällig",
+            ActionReason.Overdue => $"Rechnung seit {Days(proposal.DaysOverdue)} überfällig",
             _ => proposal.Reason.ToString()
         };
     }
@@ -205,7 +205,7 @@ internal static class DisplayTexts
         CommunicationQueries.CommunicationFilter.Assigned => "Zugeordnet",
         CommunicationQueries.CommunicationFilter.Inbound => "Eingehend",
         CommunicationQueries.CommunicationFilter.Outbound => "Ausgehend",
-        CommunicationQueries.CommunicationFilter.ReviewRequired => "Zu prüfen",
+        CommunicationQueries.CommunicationFilter.NeedsReview => "Zu prüfen",
         _ => filter.ToString()
     };
 
@@ -221,46 +221,46 @@ internal static class DisplayTexts
         OutboundDeliveryStatus.Sending => "Wird gesendet",
         OutboundDeliveryStatus.Sent => "Versendet",
         OutboundDeliveryStatus.Failed => "Fehlgeschlagen",
-        OutboundDeliveryStatus.Uncertain => "Versand unklar – prüfen",
+        OutboundDeliveryStatus.DeliveryUnknown => "Versand unklar – prüfen",
         _ => status.ToString()
     };
 
     public static string For(MessageContentStatus status) => status switch
     {
         MessageContentStatus.Complete => "Vollständig",
-        MessageContentStatus.BodyTruncated => "Text gekürzt (Größenbegrenzung)",
-        MessageContentStatus.BodyTooLarge => "Text zu groß – nicht verarbeitet, bitte im Postfach prüfen",
-        MessageContentStatus.FormatUnreadable => "Inhalt nicht lesbar – bitte im Postfach prüfen",
-        MessageContentStatus.NoTextContent => "Kein Textinhalt",
+        MessageContentStatus.Truncated => "Text gekürzt (Größenbegrenzung)",
+        MessageContentStatus.TooLarge => "Text zu groß – nicht verarbeitet, bitte im Postfach prüfen",
+        MessageContentStatus.Unreadable => "Inhalt nicht lesbar – bitte im Postfach prüfen",
+        MessageContentStatus.NoText => "Kein Textinhalt",
         _ => status.ToString()
     };
 
     public static string For(MailCorrelationReason reason) => reason switch
     {
-        MailCorrelationReason.OutboundThreadReference => "Antwort auf eine aus TorroLix versendete E-Mail",
-        MailCorrelationReason.DocumentAndSender => "Rechnungsnummer und Absender passen eindeutig",
-        MailCorrelationReason.SingleOpenCase => "Absender = Kunde mit genau einem offenen Vorgang",
-        MailCorrelationReason.AmbiguousInvoiceReferences => "Verweist auf E-Mails mehrerer Vorgänge – bitte manuell zuordnen",
-        MailCorrelationReason.InvoiceInMultipleCases => "Mehrere Rechnungen des Absenders genannt – bitte manuell zuordnen",
-        MailCorrelationReason.MultipleSenderCases => "Absender hat mehrere offene Vorgänge – bitte manuell zuordnen",
-        MailCorrelationReason.MultipleMatchingContacts => "Absenderadresse ist bei mehreren Kunden hinterlegt – bitte manuell zuordnen",
-        MailCorrelationReason.SenderNotKnownContact => "Absender ist keinem Kunden zugeordnet",
-        MailCorrelationReason.NoStrongIndicators => "Keine eindeutigen Hinweise",
-        MailCorrelationReason.Manual => "Manuell",
-        MailCorrelationReason.ThreadReferenceSenderMismatch => "Antwortbezug, aber Absender ist nicht die Kundenadresse des Vorgangs – bitte prüfen und manuell zuordnen",
+        MailCorrelationReason.ReplyToKnownMessage => "Antwort auf eine aus TorroLix versendete E-Mail",
+        MailCorrelationReason.InvoiceNumberAndSender => "Rechnungsnummer und Absender passen eindeutig",
+        MailCorrelationReason.SenderWithSingleOpenCase => "Absender = Kunde mit genau einem offenen Vorgang",
+        MailCorrelationReason.AmbiguousThread => "Verweist auf E-Mails mehrerer Vorgänge – bitte manuell zuordnen",
+        MailCorrelationReason.AmbiguousInvoiceNumber => "Mehrere Rechnungen des Absenders genannt – bitte manuell zuordnen",
+        MailCorrelationReason.SenderHasMultipleOpenCases => "Absender hat mehrere offene Vorgänge – bitte manuell zuordnen",
+        MailCorrelationReason.SenderMatchesMultipleCustomers => "Absenderadresse ist bei mehreren Kunden hinterlegt – bitte manuell zuordnen",
+        MailCorrelationReason.UnknownSender => "Absender ist keinem Kunden zugeordnet",
+        MailCorrelationReason.NoMatch => "Keine eindeutigen Hinweise",
+        MailCorrelationReason.ManualAssignment => "Manuell",
+        MailCorrelationReason.ThreadSenderNotVerified => "Antwortbezug, aber Absender ist nicht die Kundenadresse des Vorgangs – bitte prüfen und manuell zuordnen",
         _ => reason.ToString()
     };
 
     public static string For(OutboundFailureReason reason) => reason switch
     {
         OutboundFailureReason.ConnectionFailed => "Server nicht erreichbar",
-        OutboundFailureReason.TlsUnavailable => "Sichere Verbindung (TLS) nicht möglich",
-        OutboundFailureReason.AuthenticationRejected => "Anmeldung abgelehnt",
-        OutboundFailureReason.AuthUnsupported => "Server unterstützt keine Anmeldung mit Passwort",
-        OutboundFailureReason.ServerRejected => "Vom Server abgelehnt",
+        OutboundFailureReason.TlsFailure => "Sichere Verbindung (TLS) nicht möglich",
+        OutboundFailureReason.AuthenticationFailed => "Anmeldung abgelehnt",
+        OutboundFailureReason.AuthenticationMethodNotSupported => "Server unterstützt keine Anmeldung mit Passwort",
+        OutboundFailureReason.Rejected => "Vom Server abgelehnt",
         OutboundFailureReason.InvalidConfiguration => "Konfiguration oder Zugangsdaten fehlen",
         OutboundFailureReason.Timeout => "Zeitüberschreitung",
-        OutboundFailureReason.NotSentConfirmed => "Als nicht versendet bestätigt",
+        OutboundFailureReason.ConfirmedNotDelivered => "Als nicht versendet bestätigt",
         _ => reason.ToString()
     };
 
@@ -269,13 +269,13 @@ internal static class DisplayTexts
     {
         EmailEntities.EmailOperationStatus.Success => "erfolgreich",
         EmailEntities.EmailOperationStatus.AuthenticationFailed => "fehlgeschlagen – Anmeldung abgelehnt (Benutzername/Passwort prüfen)",
-        EmailEntities.EmailOperationStatus.TlsFailed => "fehlgeschlagen – keine sichere Verbindung (Zertifikat ungültig oder Verschlüsselungsmodus/Port passen nicht)",
+        EmailEntities.EmailOperationStatus.TlsFailure => "fehlgeschlagen – keine sichere Verbindung (Zertifikat ungültig oder Verschlüsselungsmodus/Port passen nicht)",
         EmailEntities.EmailOperationStatus.ConnectionFailed => "fehlgeschlagen – Server nicht erreichbar (Servername/Port prüfen)",
         EmailEntities.EmailOperationStatus.Timeout => "fehlgeschlagen – Zeitüberschreitung",
         EmailEntities.EmailOperationStatus.ServerRejected => "fehlgeschlagen – vom Server abgelehnt",
         EmailEntities.EmailOperationStatus.InvalidConfiguration => "fehlgeschlagen – Konfiguration unvollständig",
-        EmailEntities.EmailOperationStatus.AuthUnsupported => "fehlgeschlagen – der Server erlaubt keine Anmeldung mit Passwort (z. B. nur OAuth; folgt in einer späteren Version)",
-        EmailEntities.EmailOperationStatus.OutboundCredentialsMissing => "nicht möglich – kein Passwort hinterlegt",
+        EmailEntities.EmailOperationStatus.AuthenticationMethodNotSupported => "fehlgeschlagen – der Server erlaubt keine Anmeldung mit Passwort (z. B. nur OAuth; folgt in einer späteren Version)",
+        EmailEntities.EmailOperationStatus.MissingCredentials => "nicht möglich – kein Passwort hinterlegt",
         EmailEntities.EmailOperationStatus.ProtocolError => "fehlgeschlagen – unerwartete Antwort des Servers",
         _ => status.ToString()
     };
@@ -285,13 +285,13 @@ internal static class DisplayTexts
     {
         CommunicationAssignmentSource.Automatic => "automatisch",
         CommunicationAssignmentSource.Manual => "manuell",
-        CommunicationAssignmentSource.Outbound => "versendet aus dem Vorgang",
+        CommunicationAssignmentSource.Outgoing => "versendet aus dem Vorgang",
         _ => source.ToString()
     };
 
     public static string For(MailSecurityMode mode) => mode switch
     {
-        MailSecurityMode.OnConnect => "SSL/TLS (implizit)",
+        MailSecurityMode.SslOnConnect => "SSL/TLS (implizit)",
         MailSecurityMode.StartTls => "STARTTLS",
         _ => mode.ToString()
     };
@@ -300,7 +300,7 @@ internal static class DisplayTexts
     public static string For(DraftKind kind) => kind switch
     {
         DraftKind.PaymentReminder => "Zahlungserinnerung",
-        DraftKind.CaseMessage => "Nachricht zum Vorgang",
+        DraftKind.General => "Nachricht zum Vorgang",
         _ => kind.ToString()
     };
 
@@ -310,42 +310,42 @@ internal static class DisplayTexts
     public static string For(AiProviderType provider) => provider switch
     {
         AiProviderType.Anthropic => "Anthropic",
-        AiProviderType.OpenAi => "OpenAI",
+        AiProviderType.OpenAI => "OpenAI",
         _ => provider.ToString()
     };
 
     public static string For(CommunicationIntent intent) => intent switch
     {
-        CommunicationIntent.PaymentAnnouncement => "Zahlungsankündigung",
+        CommunicationIntent.PaymentPromised => "Zahlungsankündigung",
         CommunicationIntent.AlreadyPaid => "Bereits bezahlt (laut Kunde)",
-        CommunicationIntent.InvoiceNotReceived => "Rechnung liegt nicht vor",
+        CommunicationIntent.InvoiceMissing => "Rechnung liegt nicht vor",
         CommunicationIntent.InvoiceDispute => "Beanstandung der Rechnung",
-        CommunicationIntent.MissingOrderNumber => "Bestellnummer fehlt",
-        CommunicationIntent.PartialPaymentRequest => "Bitte um Teilzahlung",
+        CommunicationIntent.PurchaseOrderMissing => "Bestellnummer fehlt",
+        CommunicationIntent.PartialPaymentRequested => "Bitte um Teilzahlung",
         CommunicationIntent.ContactChanged => "Kontaktdaten geändert",
         CommunicationIntent.GeneralQuestion => "Allgemeine Frage",
-        CommunicationIntent.Unclear => "Nicht eindeutig",
+        CommunicationIntent.Unknown => "Nicht eindeutig",
         _ => intent.ToString()
     };
 
     public static string For(AiReviewAction action) => action switch
     {
-        AiReviewAction.RecordPromise => "Zahlungsversprechen erfassen",
-        AiReviewAction.RecordDispute => "Streitfall erfassen",
-        AiReviewAction.VerifyPayment => "Zahlung in der Buchhaltung prüfen",
-        AiReviewAction.PrepareAnswer => "Antwort vorbereiten",
-        AiReviewAction.ManualReview => "Manuell prüfen",
-        AiReviewAction.NoAction => "Nur prüfen",
+        AiReviewAction.ProposePaymentPromise => "Zahlungsversprechen erfassen",
+        AiReviewAction.ProposeDispute => "Streitfall erfassen",
+        AiReviewAction.ProposePaymentVerification => "Zahlung in der Buchhaltung prüfen",
+        AiReviewAction.ProposeReply => "Antwort vorbereiten",
+        AiReviewAction.ProposeReview => "Manuell prüfen",
+        AiReviewAction.ReviewOnly => "Nur prüfen",
         _ => action.ToString()
     };
 
     public static string For(AiQueries.AiReviewStatus status) => status switch
     {
-        AiQueries.AiReviewStatus.Open => "Offen – noch nicht geprüft",
-        AiQueries.AiReviewStatus.Applied => "Übernommen",
+        AiQueries.AiReviewStatus.Pending => "Offen – noch nicht geprüft",
+        AiQueries.AiReviewStatus.Accepted => "Übernommen",
         AiQueries.AiReviewStatus.Rejected => "Abgelehnt",
-        AiQueries.AiReviewStatus.Stale => "Veraltet – bitte neu analysieren",
-        AiQueries.AiReviewStatus.Checked => "Geprüft – ohne Vorgangsaktion",
+        AiQueries.AiReviewStatus.Superseded => "Veraltet – bitte neu analysieren",
+        AiQueries.AiReviewStatus.Acknowledged => "Geprüft – ohne Vorgangsaktion",
         _ => status.ToString()
     };
 
@@ -353,14 +353,14 @@ internal static class DisplayTexts
     public static string For(AiQueries.AiCallStatus status) => status switch
     {
         AiQueries.AiCallStatus.Success => "Verbindung erfolgreich",
-        AiQueries.AiCallStatus.InvalidKey => "Der API-Key wurde vom Anbieter abgelehnt (ungültig, abgelaufen oder ohne Berechtigung)",
-        AiQueries.AiCallStatus.QuotaExceeded => "Nutzungslimit oder Guthaben beim Anbieter erschöpft – bitte später erneut versuchen oder das Konto beim Anbieter prüfen",
+        AiQueries.AiCallStatus.AuthenticationFailed => "Der API-Key wurde vom Anbieter abgelehnt (ungültig, abgelaufen oder ohne Berechtigung)",
+        AiQueries.AiCallStatus.RateLimited => "Nutzungslimit oder Guthaben beim Anbieter erschöpft – bitte später erneut versuchen oder das Konto beim Anbieter prüfen",
         AiQueries.AiCallStatus.Timeout => "Zeitüberschreitung – der Anbieter hat nicht rechtzeitig geantwortet",
         AiQueries.AiCallStatus.ProviderUnavailable => "Der Anbieter ist vorübergehend nicht verfügbar",
-        AiQueries.AiCallStatus.ProviderRejected => "Die Anfrage wurde vom Anbieter abgelehnt",
+        AiQueries.AiCallStatus.InvalidRequest => "Die Anfrage wurde vom Anbieter abgelehnt",
         AiQueries.AiCallStatus.InvalidResponse => "Die Antwort des Anbieters war unbrauchbar und wurde verworfen",
-        AiQueries.AiCallStatus.ConnectionFailed => "Keine Verbindung zum Anbieter (Netzwerk, Proxy oder Firewall prüfen)",
-        AiQueries.AiCallStatus.ModelUnavailable => "Das von TorroLix verwendete Modell ist für diesen Key nicht verfügbar",
+        AiQueries.AiCallStatus.NetworkError => "Keine Verbindung zum Anbieter (Netzwerk, Proxy oder Firewall prüfen)",
+        AiQueries.AiCallStatus.UnsupportedConfiguration => "Das von TorroLix verwendete Modell ist für diesen Key nicht verfügbar",
         _ => "Unbekannter Fehler"
     };
 

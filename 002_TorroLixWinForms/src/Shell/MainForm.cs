@@ -208,15 +208,15 @@ internal sealed class MainForm : Form
 
     private static string GetStartupErrorMessage(DatabaseInitializationFailure failure) => failure switch
     {
-        DatabaseInitializationFailure.DataDirectoryNotWritable =>
+        DatabaseInitializationFailure.StorageUnavailable =>
             "Der lokale Datenspeicher konnte nicht angelegt oder beschrieben werden. Bitte prüfen Sie die Berechtigungen Ihres Windows-Benutzerprofils und den freien Speicherplatz.",
-        DatabaseInitializationFailure.DatabaseIntegrityViolation =>
+        DatabaseInitializationFailure.DatabaseDamaged =>
             "Die lokale Datenbank ist beschädigt und wurde nicht verändert. Bitte wenden Sie sich an den Support; Sicherungen liegen im Ordner „Backups“ des TorroLix-Datenordners.",
-        DatabaseInitializationFailure.ExistingDatabaseInvalid =>
+        DatabaseInitializationFailure.UnrecognizedDatabase =>
             "Die vorhandene Datenbankdatei stammt nicht von TorroLix oder ist unvollständig und wurde nicht verändert. Bitte wenden Sie sich an den Support.",
-        DatabaseInitializationFailure.DatabaseInitializing =>
+        DatabaseInitializationFailure.DatabaseBusy =>
             "Eine andere TorroLix-Instanz bereitet die lokale Datenbank gerade vor (z. B. Aktualisierung mit Sicherung). Bitte warten Sie, bis diese Instanz gestartet ist, und starten Sie TorroLix dann erneut.",
-        DatabaseInitializationFailure.NewerSchemaDetected =>
+        DatabaseInitializationFailure.DatabaseNewerThanApplication =>
             "Die lokale Datenbank wurde mit einer neueren Version von TorroLix erstellt. Bitte installieren Sie die aktuelle Programmversion.",
         _ =>
             "Die lokale Datenbank konnte nicht geöffnet oder aktualisiert werden; TorroLix wird beendet. Vor jeder Aktualisierung wird automatisch eine geprüfte Sicherung angelegt. Bitte wenden Sie sich an den Support."

@@ -18,8 +18,8 @@ internal static class StatusRoles
 	/// </summary>
 	public static StatusRole For(AiRunStatus status) => status switch
 	{
-		AiRunStatus.Running or AiRunStatus.Finalizing => StatusRole.Information,
-		AiRunStatus.RejectedInputTooLarge => StatusRole.Error,
+		AiRunStatus.AlreadyRunning or AiRunStatus.Reused => StatusRole.Information,
+		AiRunStatus.NotAllowed => StatusRole.Error,
 		_ => StatusRole.Warning,
 	};
 
@@ -29,7 +29,7 @@ internal static class StatusRoles
 	/// </summary>
 	public static StatusRole For(AiReviewStatus status) => status switch
 	{
-		AiReviewStatus.ReviewRequired => StatusRole.Warning,
+		AiReviewStatus.Pending => StatusRole.Warning,
 		AiReviewStatus.Accepted => StatusRole.Success,
 		AiReviewStatus.Rejected => StatusRole.Warning,
 		AiReviewStatus.Superseded => StatusRole.Information,
@@ -46,7 +46,7 @@ internal static class StatusRoles
 	{
 		null => StatusRole.Neutral,
 		{ IsStale: true } => StatusRole.Warning,
-		{ Outcome: Domain.Ai.AiAnalysisOutcome.Inconclusive } => StatusRole.Warning,
+		{ Outcome: Domain.Ai.AiAnalysisOutcome.InvalidOutput } => StatusRole.Warning,
 		{ RequiresHumanReview: true } => StatusRole.Warning,
 		_ => StatusRole.Information,
 	};
@@ -58,7 +58,7 @@ internal static class StatusRoles
 	public static StatusRole For(FollowUpDueState state) => state switch
 	{
 		FollowUpDueState.Overdue => StatusRole.Error,
-		FollowUpDueState.DueToday => StatusRole.Warning,
+		FollowUpDueState.Today => StatusRole.Warning,
 		_ => StatusRole.Neutral,
 	};
 
@@ -69,7 +69,7 @@ internal static class StatusRoles
 	{
 		OutboundDeliveryStatus.Sent => StatusRole.Success,
 		OutboundDeliveryStatus.Sending => StatusRole.Information,
-		OutboundDeliveryStatus.Rejected => StatusRole.Warning,
+		OutboundDeliveryStatus.DeliveryUnknown => StatusRole.Warning,
 		OutboundDeliveryStatus.Failed => StatusRole.Error,
 		_ => StatusRole.Neutral,
 	};
@@ -77,5 +77,5 @@ internal static class StatusRoles
 	/// <summary>
 	/// Priority has just two tiers: Urgent is shown as an error and everything else as neutral.
 	/// </summary>
-	public static StatusRole For(WorkPriority priority) => priority == WorkPriority.Urgent ? StatusRole.Error : StatusRole.Neutral;
+	public static StatusRole For(WorkPriority priority) => priority == WorkPriority.CriticalReview ? StatusRole.Error : StatusRole.Neutral;
 }

@@ -344,7 +344,7 @@ internal sealed partial class AiAnalysisPanel : UserControl
         }
         // A "customer says paid" proposal never records a payment here; the text points to the
         // receivables view as the only place for that.
-        if (review.ProposedAction == AiReviewAction.KundeBezahltErfasstPruefen)
+        if (review.ProposedAction == AiReviewAction.ProposePaymentVerification)
         {
             lines.Add(
                 "Die Aussage des Kunden wurde nicht mit Buchhaltungsdaten abgeglichen. "
@@ -363,7 +363,7 @@ internal sealed partial class AiAnalysisPanel : UserControl
                     + "Einschätzung „Neu analysieren“.");
             }
         }
-        else if (review.Status == AiReviewStatus.Stale)
+        else if (review.Status == AiReviewStatus.Superseded)
         {
             lines.Add("Die Analyse passt nicht mehr zum aktuellen Stand und kann nicht übernommen werden. Bitte „Neu analysieren“.");
         }
@@ -381,20 +381,20 @@ internal sealed partial class AiAnalysisPanel : UserControl
     private static string DecisionText(AiReviewAction proposed, AiReviewDecisionView decision) =>
         decision.Decision switch
         {
-            AiReviewDecisionType.Applied when decision.AppliedAction == AiAppliedAction.PaymentPromiseCaptured
+            AiReviewDecisionType.Accepted when decision.AppliedAction == AiAppliedAction.PaymentPromiseRecorded
                 => "übernommen – Zahlungsversprechen bis "
                    + DisplayTexts.FormatDate(decision.ConfirmedPaymentDate)
                    + " erfasst (vom Benutzer bestätigtes Datum).",
-            AiReviewDecisionType.Applied when decision.AppliedAction == AiAppliedAction.DisputeCaptured
+            AiReviewDecisionType.Accepted when decision.AppliedAction == AiAppliedAction.DisputeRecorded
                 => "übernommen – Streitfall mit bestätigter Begründung erfasst.",
             AiReviewDecisionType.Rejected => "Analyse abgelehnt – keine Vorgangsaktion ausgeführt.",
-            _ when proposed == AiReviewAction.KundeBezahltErfasstPruefen
+            _ when proposed == AiReviewAction.ProposePaymentVerification
                 => "Hinweis geprüft – keine Zahlung erfasst, Vorgang unverändert.",
             _ => "Hinweis geprüft – keine Vorgangsaktion ausgeführt.",
         };
 
     private static ButtonRole ApplyRole(AiReviewAction action) =>
-        action == AiReviewAction.ZahlungsversprechenErfassen
+        action == AiReviewAction.ProposePaymentPromise
             ? ButtonRole.Success
             : ButtonRole.Primary;
 
@@ -403,9 +403,9 @@ internal sealed partial class AiAnalysisPanel : UserControl
     /// </summary>
     private static string? ApplyText(AiReviewAction action) => action switch
     {
-        AiReviewAction.ZahlungsversprechenErfassen => "Zahlungsversprechen &übernehmen …",
-        AiReviewAction.StreitfallErfassen => "Als &Streitfall erfassen …",
-        AiReviewAction.KundeBezahltErfasstPruefen => "&Zahlung prüfen …",
+        AiReviewAction.ProposePaymentPromise => "Zahlungsversprechen &übernehmen …",
+        AiReviewAction.ProposeDispute => "Als &Streitfall erfassen …",
+        AiReviewAction.ProposePaymentVerification => "&Zahlung prüfen …",
         _ => null,
     };
 
@@ -414,15 +414,15 @@ internal sealed partial class AiAnalysisPanel : UserControl
     /// </summary>
     private static string RunText(AiRunStatus status, AiCallStatus? providerStatus, string? message) => status switch
     {
-        AiRunStatus.FeatureDisabled => "Diese AI-Funktion ist in den Einstellungen deaktiviert.",
+        AiRunStatus.Disabled => "Diese AI-Funktion ist in den Einstellungen deaktiviert.",
         AiRunStatus.NotConfigured => "AI ist nicht eingerichtet (Einstellungen).",
-        AiRunStatus.MissingApiKey => "Für den aktiven Anbieter ist kein API-Key hinterlegt (Einstellungen).",
-        AiRunStatus.NotApplicable => message ?? "Für diese Nachricht nicht möglich.",
+        AiRunStatus.MissingKey => "Für den aktiven Anbieter ist kein API-Key hinterlegt (Einstellungen).",
+        AiRunStatus.NotAllowed => message ?? "Für diese Nachricht nicht möglich.",
         AiRunStatus.AlreadyRunning => "Für diese Nachricht läuft bereits eine AI-Anfrage.",
-        AiRunStatus.ProviderFailed => "Providerfehler: "
+        AiRunStatus.ProviderError => "Providerfehler: "
             + (providerStatus is { } callStatus ? DisplayTexts.For(callStatus) : "unbekannt")
             + ". Es wurde nichts gespeichert.",
-        AiRunStatus.Conflict => message ?? "Der Vorgang hat sich geändert. Bitte neu laden.",
+        AiRunStatus.Outdated => message ?? "Der Vorgang hat sich geändert. Bitte neu laden.",
         _ => string.Empty,
     };
 
@@ -644,7 +644,7 @@ internal sealed partial class AiAnalysisPanel : UserControl
 
         // The promise and dispute branches need the case facts; without them no dialog opens and
         // nothing is decided.
-        if (review.ProposedAction == AiReviewAction.ZahlungsversprechenErfassen
+        if (review.ProposedAction == AiReviewAction.ProposePaymentPromise
             && review.Case is { } promised)
         {
             DateOnly today = DateOnly.FromDateTime(DateTime.Today);
@@ -686,7 +686,7 @@ internal sealed partial class AiAnalysisPanel : UserControl
                     token))
                 .ConfigureAwait(true);
         }
-        else if (review.ProposedAction == AiReviewAction.StreitfallErfassen
+        else if (review.ProposedAction == AiReviewAction.ProposeDispute
                  && review.Case is { } disputed)
         {
             CaseActionInput? input = CaseActionDialog.Ask(this, new CaseActionDialogOptions(
@@ -716,7 +716,7 @@ internal sealed partial class AiAnalysisPanel : UserControl
                     token))
                 .ConfigureAwait(true);
         }
-        else if (review.ProposedAction == AiReviewAction.KundeBezahltErfasstPruefen
+        else if (review.ProposedAction == AiReviewAction.ProposePaymentVerification
                  && CaseActionDialog.Ask(this, new CaseActionDialogOptions(
                          "Zahlung prüfen",
                          $"{Intro(review, review.Case)}{Environment.NewLine}"
@@ -755,7 +755,7 @@ internal sealed partial class AiAnalysisPanel : UserControl
     private async Task RejectAsync()
     {
         // Rejection is possible for any open review, also one that cannot be applied.
-        if (Busy || _messageId is not { } id || _review is not { Status: AiReviewStatus.Open } review)
+        if (Busy || _messageId is not { } id || _review is not { Status: AiReviewStatus.Pending } review)
         {
             return;
         }

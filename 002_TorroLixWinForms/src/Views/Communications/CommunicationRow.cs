@@ -46,7 +46,7 @@ internal sealed class CommunicationRow
                 },
             Status = item.DeliveryStatus is { } delivery
                 ? DisplayTexts.For(delivery)
-                : item.ContentStatus is MessageContentStatus.Available or MessageContentStatus.Expired
+                : item.ContentStatus is MessageContentStatus.Complete or MessageContentStatus.NoText
                     ? string.Empty
                     : DisplayTexts.For(item.ContentStatus),
             Item = item,

@@ -105,7 +105,7 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
 
         // Without a delivery status, the row colour depends only on the content status. Every
         // status other than Available or NotApplicable is shown as a warning.
-        return item.ContentStatus is MessageContentStatus.Available or MessageContentStatus.NotApplicable
+        return item.ContentStatus is MessageContentStatus.Complete or MessageContentStatus.NoText
             ? StatusRole.Neutral
             : StatusRole.Warning;
     }
@@ -292,7 +292,7 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
 
         // The content hint appears for every status except Available and NotApplicable. It raises
         // the hint colour to at least Warning, matching RoleOf in the grid.
-        if (item.ContentStatus is not (MessageContentStatus.Available or MessageContentStatus.NotApplicable))
+        if (item.ContentStatus is not (MessageContentStatus.Complete or MessageContentStatus.NoText))
         {
             hintLines.Add("Inhalt: " + DisplayTexts.For(item.ContentStatus));
             hintRole = (StatusRole)Math.Max((int)hintRole, (int)StatusRole.Warning);
@@ -327,7 +327,7 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
         UiStyler.ShowStatus(hintLabel, StatusRole.Neutral, null);
         attachmentsLabel.Text = string.Empty;
         bodyTextBox.Clear();
-        _aiPanel.ShowMessageAsync(null);
+        _aiPanel.ShowMessageAsync(null, null);
         UpdateButtons();
     }
 
@@ -433,8 +433,8 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
 
             // Only configuration and transport failures open an error dialog. LockTimeout and
             // Completed just update the status text.
-            if (result.Status is MailSyncStatus.MailboxNotConfigured or MailSyncStatus.PasswordMissing
-                or MailSyncStatus.TransportFailed)
+            if (result.Status is MailSyncStatus.NotConfigured or MailSyncStatus.MissingCredentials
+                or MailSyncStatus.Failed)
             {
                 UserMessages.ShowError(this, SyncText(result));
             }
@@ -479,9 +479,9 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
     {
         MailSyncStatus.Completed => $"Abruf abgeschlossen: {result.Imported} neu, davon {result.AutoAssigned} automatisch zugeordnet; {result.Skipped} bereits vorhanden" +
             (result.Problems > 0 ? $"; {result.Problems} mit Prüfhinweis" : string.Empty) + ".",
-        MailSyncStatus.MailboxNotConfigured => "Das Forderungspostfach ist noch nicht eingerichtet (Einstellungen).",
-        MailSyncStatus.PasswordMissing => "Für das Forderungspostfach ist kein Passwort hinterlegt (Einstellungen).",
-        MailSyncStatus.LockTimeout => "Es läuft bereits ein Abruf.",
+        MailSyncStatus.NotConfigured => "Das Forderungspostfach ist noch nicht eingerichtet (Einstellungen).",
+        MailSyncStatus.MissingCredentials => "Für das Forderungspostfach ist kein Passwort hinterlegt (Einstellungen).",
+        MailSyncStatus.AlreadyRunning => "Es läuft bereits ein Abruf.",
         _ => "Abruf fehlgeschlagen: Posteingang " + (result.Error is { } error ? DisplayTexts.For(error) : "nicht erreichbar")
             + ". Bereits gespeichert: " + result.Imported.ToString(System.Globalization.CultureInfo.CurrentCulture) + " neue Nachrichten.",
     };
@@ -501,7 +501,7 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
         try
         {
             var result = await Task.Run(
-                () => _workQueue.GetWorkQueueAsync(WorkQueueFilter.Unsettled, _lifetime.Token),
+                () => _workQueue.GetWorkQueueAsync(WorkQueueFilter.All, _lifetime.Token),
                 _lifetime.Token).ConfigureAwait(true);
             cases = result.Items;
         }

@@ -216,7 +216,8 @@ internal sealed partial class DashboardView : UserControl, IActivatableView
         SizeKpiLayout(logo);
         // Sizes derive from Font.Height, so they are recomputed whenever font or DPI changes.
         FontChanged += (_, _) => SizeKpiLayout(logo);
-        DpiChangedAfterParent += (_, _) => SizeKpiLayout(logo);
+        // Mono's Windows Forms has no DpiChangedAfterParent; the event is joined only where it exists.
+        typeof(Control).GetEvent("DpiChangedAfterParent")?.AddEventHandler(this, new EventHandler((_, _) => SizeKpiLayout(logo)));
         return logo;
     }
 

@@ -7,11 +7,11 @@ internal static class FollowUpEmptyState
     /// <summary>Titel fuer leere Tagesarbeit, passend zum ausgewaehlten Filter.</summary>
     public static string Title(FollowUpWorkListFilter filter) => filter switch
     {
-        FollowUpWorkListFilter.OpenOnly => "Keine offenen Wiedervorlagen.",
+        FollowUpWorkListFilter.Open => "Keine offenen Wiedervorlagen.",
         FollowUpWorkListFilter.Overdue => "Keine überfälligen Wiedervorlagen.",
-        FollowUpWorkListFilter.DueToday => "Heute sind keine Wiedervorlagen fällig.",
+        FollowUpWorkListFilter.Today => "Heute sind keine Wiedervorlagen fällig.",
         FollowUpWorkListFilter.Upcoming => "Keine kommenden Wiedervorlagen.",
-        FollowUpWorkListFilter.Closed => "Keine erledigten oder entfallenen Wiedervorlagen.",
+        FollowUpWorkListFilter.Done => "Keine erledigten oder entfallenen Wiedervorlagen.",
         _ => "Keine Wiedervorlagen vorhanden."
     };
 

@@ -479,9 +479,9 @@ internal sealed class FollowUpsView : UserControl, IActivatableView
                 MinDate = this.Today,
                 DefaultDate = this.Today.AddDays(7),
                 AskFollowUpReason = true,
-                DefaultFollowUpReason = detail.CaseStatus == ReceivableStatus.Open
-                    ? FollowUpReason.DunningCall
-                    : FollowUpReason.Other,
+                DefaultFollowUpReason = detail.CaseStatus == ReceivableStatus.Active
+                    ? FollowUpReason.General
+                    : FollowUpReason.General,
                 OkText = "Wiedervorlage anlegen"
             });
         // Both date and reason are required; a cancelled dialog or a missing reason leaves the

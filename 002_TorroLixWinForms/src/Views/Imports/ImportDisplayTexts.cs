@@ -100,11 +100,11 @@ internal static class ImportDisplayTexts
     {
         var actionText = action switch
         {
-            ImportRowAction.New => "Neue Rechnung",
-            ImportRowAction.Updated => "Aktualisiert",
-            ImportRowAction.MarkedPaid => "Wird bezahlt",
+            ImportRowAction.NewInvoice => "Neue Rechnung",
+            ImportRowAction.UpdatedInvoice => "Aktualisiert",
+            ImportRowAction.MarkPaid => "Wird bezahlt",
             ImportRowAction.Unchanged => "Unverändert",
-            ImportRowAction.Duplicate => "Duplikat",
+            ImportRowAction.DuplicateRow => "Duplikat",
             ImportRowAction.Invalid => "Fehler",
             ImportRowAction.Conflict => "Konflikt",
             ImportRowAction.MissingFromSnapshot => "Fehlt im OP-Bestand",
@@ -113,25 +113,25 @@ internal static class ImportDisplayTexts
 
         return customerAction switch
         {
-            ImportCustomerAction.Created => $"{actionText} · neuer Kunde",
-            ImportCustomerAction.Updated => $"{actionText} · Kunde geändert",
+            ImportCustomerAction.NewCustomer => $"{actionText} · neuer Kunde",
+            ImportCustomerAction.UpdatedCustomer => $"{actionText} · Kunde geändert",
             _ => actionText
         };
     }
 
     public static string For(ImportMode mode) => mode switch
     {
-        ImportMode.Incremental => "Inkrementell",
-        ImportMode.FullSnapshot => "Vollständiger OP-Bestand",
+        ImportMode.IncrementalImport => "Inkrementell",
+        ImportMode.CompleteOpenItemsSnapshot => "Vollständiger OP-Bestand",
         _ => mode.ToString()
     };
 
     public static string For(ImportStage stage) => stage switch
     {
-        ImportStage.Reading => "Datei wird gelesen …",
-        ImportStage.Normalizing => "Daten werden geprüft und zugeordnet …",
+        ImportStage.ReadingFile => "Datei wird gelesen …",
+        ImportStage.Validating => "Daten werden geprüft und zugeordnet …",
         ImportStage.BuildingPreview => "Vorschau wird erstellt …",
-        ImportStage.Committing => "Import wird ausgeführt …",
+        ImportStage.Applying => "Import wird ausgeführt …",
         ImportStage.Completed => "Abgeschlossen.",
         _ => stage.ToString()
     };

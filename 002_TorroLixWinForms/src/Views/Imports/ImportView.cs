@@ -149,7 +149,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         [
             new Choice<CsvTextEncoding>(CsvTextEncoding.Utf8, "UTF-8"),
             new Choice<CsvTextEncoding>(CsvTextEncoding.Windows1252, "Windows-1252 (ANSI)"),
-            new Choice<CsvTextEncoding>(CsvTextEncoding.Utf16, "UTF-16 (Unicode)")
+            new Choice<CsvTextEncoding>(CsvTextEncoding.Utf16LittleEndian, "UTF-16 (Unicode)")
         ]);
         delimiterComboBox.Items.AddRange(
         [
@@ -160,7 +160,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         numberFormatComboBox.Items.AddRange(
         [
             new Choice<CsvNumberFormat>(CsvNumberFormat.German, "Deutsch (1.234,56)"),
-            new Choice<CsvNumberFormat>(CsvNumberFormat.English, "Englisch (1,234.56)")
+            new Choice<CsvNumberFormat>(CsvNumberFormat.Invariant, "Englisch (1,234.56)")
         ]);
         // "no default currency" plus the common currencies – other currencies stored in a
         // profile are added as ad-hoc items when the profile is loaded
@@ -485,12 +485,12 @@ internal sealed class ImportView : UserControl, IActivatableView
 
         // hints for optional fields whose absence limits how rows can be matched
         var hints = new List<string>();
-        if (!mapped.Contains(ImportField.CustomerNumber))
+        if (!mapped.Contains(ImportField.ExternalCustomerId))
         {
             hints.Add("Ohne Kundennummer: Kunden nur über den Namen erkennbar – neue Rechnungen " +
                 "vorhandener Kunden nur bei gleicher E-Mail.");
         }
-        if (!mapped.Contains(ImportField.VoucherId))
+        if (!mapped.Contains(ImportField.ExternalInvoiceId))
         {
             hints.Add("Ohne Beleg-ID: mehrere Positionen derselben Rechnungsnummer werden nicht " +
                 "importiert (Konflikt).");
@@ -525,7 +525,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         var currencies = preview.Currencies.Count == 0 ? "–" : string.Join(", ", preview.Currencies);
         previewSummaryLabel.Text = $"Profil: {preview.ProfileName} · Modus: {ImportDisplayTexts.For(preview.Mode)} · " +
             $"Datei: {preview.SourceName} · Währung: {currencies}" + Environment.NewLine +
-            ImportDisplayTexts.Counts(preview.Counts, preview.Mode == ImportMode.Snapshot);
+            ImportDisplayTexts.Counts(preview.Counts, preview.Mode == ImportMode.CompleteOpenItemsSnapshot);
         mainTabs.SelectedTab = previewTab;
         SetStatus("Vorschau erstellt – bitte prüfen und dann „Import ausführen …“ wählen. " +
             "Konflikte und Fehler werden nicht übernommen.");
@@ -547,7 +547,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         {
             // rows that require review count as conflicts for the user even when their
             // action is not a conflict
-            rows = rows.Where(r => r.Row.Action is ImportRowAction.Conflict or ImportRowAction.DuplicateInFile ||
+            rows = rows.Where(r => r.Row.Action is ImportRowAction.Conflict or ImportRowAction.DuplicateRow ||
                 r.Row.RequiresReview);
         }
         // A new sortable list on every filter change. Sorting is lost when the filter changes.
@@ -947,7 +947,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         var settings = BuildSettings();
         // Built before the await, so changing the mode during the run does not affect this
         // preview. The change does discard the preview through OnModeChanged.
-        var mode = snapshotRadioButton.Checked ? ImportMode.Snapshot : ImportMode.Incremental;
+        var mode = snapshotRadioButton.Checked ? ImportMode.CompleteOpenItemsSnapshot : ImportMode.IncrementalImport;
         var progress = new Progress<ImportStage>(
             stage => SetStatus(ImportDisplayTexts.For(stage)));
         await RunAsync("Vorschau wird erstellt …", cancellable: true,
@@ -982,7 +982,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         var counts = preview.Counts;
         // Taken from the preview, not the radio buttons, so the dialog and the result describe
         // what is actually applied.
-        var snapshot = preview.Mode == ImportMode.Snapshot;
+        var snapshot = preview.Mode == ImportMode.CompleteOpenItemsSnapshot;
         var question = $"Import mit Profil „{preview.ProfileName}“ ausführen?{Environment.NewLine}{Environment.NewLine}" +
             $"Modus: {ImportDisplayTexts.For(preview.Mode)}{Environment.NewLine}Datei: {preview.SourceName}{Environment.NewLine}{Environment.NewLine}" +
             $"Neue Kunden: {counts.NewCustomers}, geänderte Kunden: {counts.UpdatedCustomers}{Environment.NewLine}" +

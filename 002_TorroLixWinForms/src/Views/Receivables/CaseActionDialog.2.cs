@@ -52,7 +52,7 @@ internal sealed partial class CaseActionDialog : Form
         reasonLabel.Visible = reasonComboBox.Visible = options.AskFollowUpReason;
         if (options.AskFollowUpReason)
         {
-            foreach (var reason in new[] { FollowUpReason.WaitingForResponse, FollowUpReason.AwaitingReminder, FollowUpReason.ReminderIssued })
+            foreach (var reason in new[] { FollowUpReason.PaymentPromiseCheck, FollowUpReason.DisputeReview, FollowUpReason.General })
             {
                 reasonComboBox.Items.Add(new FollowUpReasonChoice(reason));
             }
@@ -62,9 +62,9 @@ internal sealed partial class CaseActionDialog : Form
             // above.
             reasonComboBox.SelectedIndex = Math.Max(0, Array.IndexOf(
             [
-                FollowUpReason.WaitingForResponse,
-                FollowUpReason.AwaitingReminder,
-                FollowUpReason.ReminderIssued
+                FollowUpReason.PaymentPromiseCheck,
+                FollowUpReason.DisputeReview,
+                FollowUpReason.General
             ], options.DefaultFollowUpReason));
         }
 

@@ -25,7 +25,7 @@ internal sealed record CaseActionDialogOptions(string Title, string Intro)
     /// <summary>
     /// Reason preselected in the dialog; FirstContact unless a caller sets another.
     /// </summary>
-    public FollowUpReason DefaultFollowUpReason { get; init; } = FollowUpReason.FirstContact;
+    public FollowUpReason DefaultFollowUpReason { get; init; } = FollowUpReason.General;
 
     /// <summary>The free-text box; null leaves it out.</summary>
     public string? TextCaption { get; init; }

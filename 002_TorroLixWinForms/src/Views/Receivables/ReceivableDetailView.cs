@@ -112,7 +112,7 @@ internal sealed class ReceivableDetailView : UserControl
         SetValue(Fact.DaysOverdue,
             detail.DaysOverdue > 0
                 ? detail.DaysOverdue.ToString(System.Globalization.CultureInfo.CurrentCulture)
-                : detail.Proposal?.Reason == ActionReason.DueTodayReminder ? "0 (heute fällig)" : "–");
+                : detail.Proposal?.Reason == ActionReason.DueToday ? "0 (heute fällig)" : "–");
         SetValue(Fact.OriginalAmount, DisplayTexts.FormatMoney(detail.OriginalAmount));
         SetValue(Fact.OpenAmount, DisplayTexts.FormatMoney(detail.OpenAmount));
         SetValue(Fact.InvoiceStatus, DisplayTexts.For(detail.InvoiceStatus));

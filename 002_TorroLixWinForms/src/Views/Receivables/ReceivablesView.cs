@@ -114,7 +114,7 @@ internal sealed class ReceivablesView : UserControl, IActivatableView
     }
 
     private WorkQueueFilter SelectedFilter =>
-        filterComboBox.SelectedItem is FilterChoice choice ? choice.Filter : WorkQueueFilter.Default;
+        filterComboBox.SelectedItem is FilterChoice choice ? choice.Filter : WorkQueueFilter.All;
 
     public async Task ActivateAsync(CancellationToken cancellationToken)
     {
@@ -147,7 +147,7 @@ internal sealed class ReceivablesView : UserControl, IActivatableView
         {
             for (var i = 0; i < filterComboBox.Items.Count; i++)
             {
-                if (filterComboBox.Items[i] is FilterChoice { Filter: WorkQueueFilter.Default })
+                if (filterComboBox.Items[i] is FilterChoice { Filter: WorkQueueFilter.All })
                 {
                     filterComboBox.SelectedIndex = i;
                     break;
@@ -379,11 +379,11 @@ internal sealed class ReceivablesView : UserControl, IActivatableView
         var actionsEnabled = detail is not null && detail.CaseStatus != ReceivableStatus.Closed && !_isExecuting && !_isLoadingQueue;
         // A case waiting for resolution must be resolved first; recording another dispute or a
         // promise is not offered then.
-        disputeButton.Enabled = actionsEnabled && detail!.CaseStatus is not ReceivableStatus.WaitingForResolution;
-        promiseButton.Enabled = actionsEnabled && detail!.CaseStatus is not ReceivableStatus.WaitingForResolution;
+        disputeButton.Enabled = actionsEnabled && detail!.CaseStatus is not ReceivableStatus.Disputed;
+        promiseButton.Enabled = actionsEnabled && detail!.CaseStatus is not ReceivableStatus.Disputed;
         followUpButton.Enabled = actionsEnabled;
         completeFollowUpButton.Enabled = actionsEnabled && detail!.OpenFollowUps.Count > 0;
-        resolveDisputeButton.Enabled = actionsEnabled && detail!.CaseStatus is ReceivableStatus.WaitingForResolution;
+        resolveDisputeButton.Enabled = actionsEnabled && detail!.CaseStatus is ReceivableStatus.Disputed;
         endPromiseButton.Enabled = actionsEnabled && detail!.CaseStatus is ReceivableStatus.PaymentPromised;
         paidButton.Enabled = actionsEnabled && detail!.InvoiceStatus is InvoiceStatus.Open;
         mailButton.Enabled = actionsEnabled && detail!.InvoiceStatus is InvoiceStatus.Open;
@@ -512,9 +512,9 @@ internal sealed class ReceivablesView : UserControl, IActivatableView
         // Ablaufprüfung, bei Streitfällen die Klär-Erinnerung.
         var reason = detail.CaseStatus switch
         {
-            ReceivableStatus.PaymentPromised => FollowUpReason.AssuranceCheck,
-            ReceivableStatus.WaitingForResolution => FollowUpReason.DisputeReminder,
-            _ => FollowUpReason.ManualFollowUp
+            ReceivableStatus.PaymentPromised => FollowUpReason.PaymentPromiseCheck,
+            ReceivableStatus.Disputed => FollowUpReason.DisputeReview,
+            _ => FollowUpReason.General
         };
         var input = CaseActionDialog.Ask(this, new CaseActionDialogOptions(
             "Wiedervorlage anlegen",

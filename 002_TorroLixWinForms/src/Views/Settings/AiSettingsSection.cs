@@ -172,7 +172,7 @@ internal sealed class AiSettingsSection : UserControl
     /// </summary>
     private AiProviderType SelectedProvider =>
         (_providerComboBox.SelectedItem as ProviderChoice)?.Provider
-        ?? AiProviderType.OpenAi;
+        ?? AiProviderType.OpenAI;
 
     /// <summary>
     /// Lädt den persistierten Zustand (Anbieter, Schalter, Anzeigestatus)
@@ -193,7 +193,7 @@ internal sealed class AiSettingsSection : UserControl
             {
                 // With no stored provider, the selection falls back to OpenAi, the same default
                 // SelectedProvider uses.
-                SelectProvider(view.ProviderType ?? AiProviderType.OpenAi);
+                SelectProvider(view.ProviderType ?? AiProviderType.OpenAI);
                 _classificationCheckBox.Checked = view.ClassificationEnabled;
                 _draftingCheckBox.Checked = view.DraftingEnabled;
                 _keyTextBox.Clear();
@@ -382,7 +382,7 @@ internal sealed class AiSettingsSection : UserControl
             {
                 { KeyAvailable: false } => (StatusRole.Warning,
                     "Für " + DisplayTexts.For(provider) + " ist kein API-Key hinterlegt bzw. eingegeben."),
-                { Status: AiCallStatus.Ok } => (
+                { Status: AiCallStatus.Success } => (
                     StatusRole.Success,
                     "Verbindungstest erfolgreich: Key, Klassifikations- und Entwurfsmodell von "
                     + DisplayTexts.For(provider)

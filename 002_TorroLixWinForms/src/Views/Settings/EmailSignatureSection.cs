@@ -211,7 +211,7 @@ internal sealed class EmailSignatureSection : UserControl
 		// The preview passes no extra signature flag and compares against the bare body: if
 		// composing returned the body unchanged, nothing was attached and a placeholder is shown.
 		// Line feeds become Environment.NewLine because a TextBox only breaks lines on CR LF.
-		string composed = new DraftSignatureComposer().Start(PreviewBody, text, includeSignature: false);
+		string composed = new DraftSignatureComposer().Start(PreviewBody, text, openParagraph: false);
 		return !string.Equals(composed, PreviewBody, StringComparison.Ordinal)
 			? composed.Replace("\n", Environment.NewLine, StringComparison.Ordinal)
 			: "(Kein Signaturtext)";

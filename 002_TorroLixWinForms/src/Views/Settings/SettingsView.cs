@@ -125,7 +125,7 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
 
         // Initial defaults match the preset ports 993 and 587 set in InitializeComponent, so the
         // port adjustment logic starts on standard values.
-        SelectSecurity(_imapSecurityComboBox, MailSecurityMode.SslTls);
+        SelectSecurity(_imapSecurityComboBox, MailSecurityMode.SslOnConnect);
         SelectSecurity(_smtpSecurityComboBox, MailSecurityMode.StartTls);
 
         _noteLabel.Text = "Synchronisiert wird ausschließlich der Posteingang (INBOX) dieses Postfachs; Nachrichten werden dabei weder als gelesen markiert noch verschoben oder gelöscht. Unterstützt wird die Anmeldung mit Benutzername und Passwort bzw. App-Passwort; Anbieter, die nur OAuth zulassen, folgen in einer späteren Version. Die Verbindung ist immer verschlüsselt, das Serverzertifikat wird immer geprüft. Das Passwort wird verschlüsselt in Ihrem Windows-Benutzerprofil gespeichert und nie wieder angezeigt.";
@@ -187,7 +187,7 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
     }
 
     private static MailSecurityMode SelectedSecurity(ComboBox comboBox) =>
-        comboBox.SelectedItem is SecurityChoice choice ? choice.Mode : MailSecurityMode.SslTls;
+        comboBox.SelectedItem is SecurityChoice choice ? choice.Mode : MailSecurityMode.SslOnConnect;
 
     private async Task LoadAsync()
     {
@@ -358,7 +358,7 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
         // Captured before the save because the reload below sets _isConfigured from the new state,
         // which would hide a first-time save from the Replaced warning case.
         bool wasConfigured = _isConfigured;
-        MailboxConfigurationChange change = MailboxConfigurationChange.Unchanged;
+        MailboxConfigurationChange change = MailboxConfigurationChange.None;
 
         // A failed or cancelled save leaves change at Unchanged, so the switch below shows no
         // status; the reload still runs and restores the stored values over the edits.
@@ -372,14 +372,14 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
         {
             // Order matters: this guarded case must precede the plain Replaced label, otherwise a
             // replaced existing mailbox would report plain success instead of the restart warning.
-            case MailboxConfigurationChange.Replaced when wasConfigured:
+            case MailboxConfigurationChange.Identity when wasConfigured:
                 UiStyler.ShowStatus(
                     _resultLabel,
                     StatusRole.Warning,
                     "Gespeichert. Hinweis: Das Postfach gilt als neue Quelle; der Abruf beginnt für dieses Postfach von vorn (bereits gespeicherte Nachrichten bleiben erhalten).");
                 break;
-            case MailboxConfigurationChange.Replaced:
-            case MailboxConfigurationChange.Updated:
+            case MailboxConfigurationChange.Identity:
+            case MailboxConfigurationChange.Settings:
                 UiStyler.ShowStatus(_resultLabel, StatusRole.Success, "Gespeichert.");
                 break;
         }
@@ -461,7 +461,7 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
         // Example: SMTP port 587 and mode set to SSL/TLS gives 465; port 2525 stays 2525 for
         // either mode. Any mode other than SslTls maps to the STARTTLS port.
         if ((int)port.Value == implicitPort || (int)port.Value == startTlsPort)
-            port.Value = mode == MailSecurityMode.SslTls ? implicitPort : startTlsPort;
+            port.Value = mode == MailSecurityMode.SslOnConnect ? implicitPort : startTlsPort;
     }
 
     protected override void Dispose(bool disposing)
