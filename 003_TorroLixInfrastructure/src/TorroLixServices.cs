@@ -34,6 +34,9 @@ public static class TorroLixServices
     /// <summary>Umgebungsvariable mit der Basisadresse des OpenAI-Dienstes (Vorgabe: der echte Dienst).</summary>
     public const string OpenAiBaseAddressVariable = "TORROLIX_OPENAI_BASE_URL";
 
+    /// <summary>Umgebungsvariable mit der Basisadresse des Anthropic-Dienstes (Vorgabe: der echte Dienst).</summary>
+    public const string AnthropicBaseAddressVariable = "TORROLIX_ANTHROPIC_BASE_URL";
+
     /// <param name="developmentData">Ob der Start eine leere Datenbank mit fiktiven Demodaten füllt.</param>
     public static IServiceCollection AddTorroLix(this IServiceCollection services, ApplicationDataLocations locations, bool developmentData)
     {
@@ -70,7 +73,10 @@ public static class TorroLixServices
         services.AddHttpClient(OpenAiProvider.HttpClientName, client =>
             client.BaseAddress = BaseAddress(OpenAiBaseAddressVariable, OpenAiProvider.BaseAddress));
         services.AddSingleton<AiHttpTransport>();
+        services.AddHttpClient(AnthropicProvider.HttpClientName, client =>
+            client.BaseAddress = BaseAddress(AnthropicBaseAddressVariable, AnthropicProvider.BaseAddress));
         services.AddSingleton<IAiProvider, OpenAiProvider>();
+        services.AddSingleton<IAiProvider, AnthropicProvider>();
         services.AddSingleton<AiProviderResolver>();
         services.AddSingleton<AiRunGuard>();
 

@@ -67,7 +67,7 @@ public sealed class AiSettingsService
             .ExistsAsync(AiSecrets.KeyFor(AiProviderType.Anthropic), cancellationToken)
             .ConfigureAwait(false);
 
-        return new AiSettingsView(providerType, classificationEnabled, draftingEnabled, hasOpenAiKey, hasLocalAiKey);
+        return new AiSettingsView(providerType, classificationEnabled, draftingEnabled, hasLocalAiKey, hasOpenAiKey);
     }
 
     /// <summary>Saves the provider and feature flags and, when <paramref name="newKey"/> is not <c>null</c>, stores the key.</summary>
