@@ -1289,7 +1289,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         topLayout.Controls.Add(modeLabel, 0, 3);
         topLayout.Controls.Add(modePanel, 1, 3);
         topLayout.Controls.Add(actionPanel, 1, 4);
-        topLayout.Dock = DockStyle.Fill;
+        topLayout.Dock = DockStyle.Top;
         topLayout.Name = "topLayout";
         topLayout.RowCount = 5;
         topLayout.RowStyles.Add(new RowStyle());
