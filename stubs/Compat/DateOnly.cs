@@ -16,27 +16,15 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, I
     {
     }
 
-    public static DateOnly MinValue => default;
-
     public int DayNumber => _dayNumber;
 
     private DateTime Date => new(_dayNumber * TimeSpan.TicksPerDay);
 
     public int Year => Date.Year;
 
-    public int Month => Date.Month;
-
-    public int Day => Date.Day;
-
-    public DayOfWeek DayOfWeek => Date.DayOfWeek;
-
-    public static DateOnly FromDayNumber(int dayNumber) => new(dayNumber);
-
     public static DateOnly FromDateTime(DateTime dateTime) => new((int)(dateTime.Ticks / TimeSpan.TicksPerDay));
 
     public DateOnly AddDays(int value) => new(checked(_dayNumber + value));
-
-    public DateOnly AddMonths(int value) => FromDateTime(Date.AddMonths(value));
 
     public DateOnly AddYears(int value) => FromDateTime(Date.AddYears(value));
 

@@ -5,17 +5,8 @@ namespace TorroLix;
 
 internal class HashSet<T> : System.Collections.Generic.HashSet<T>, IReadOnlySet<T>
 {
-    public HashSet()
-    {
-    }
-
     public HashSet(IEqualityComparer<T>? comparer)
         : base(comparer)
-    {
-    }
-
-    public HashSet(IEnumerable<T> collection, IEqualityComparer<T>? comparer = null)
-        : base(collection, comparer)
     {
     }
 }
