@@ -54,7 +54,7 @@ public sealed class ReceivableCase
         return receivableCase;
     }
 
-    /// <summary>Hält einen Streitfall fest; ein Zahlungsversprechen endet damit.</summary>
+    /// <summary>Hält einen Streitfall fest; ein Zahlungsversprechen endet damit, offene Prüfungen der Zusage entfallen.</summary>
     public void RecordDispute(string description, ActorType actor, DateTimeOffset nowUtc)
     {
         EnsureOpen();
@@ -64,10 +64,11 @@ public sealed class ReceivableCase
 
         Status = ReceivableStatus.Disputed;
         PausedUntil = null;
+        CancelOpenFollowUps(FollowUpReason.PaymentPromiseCheck, nowUtc);
         AddEvent(CaseEventType.DisputeRecorded, $"Streitfall: {text}", actor, nowUtc);
     }
 
-    /// <summary>Schließt einen Streitfall ab; der Vorgang ist wieder aktiv.</summary>
+    /// <summary>Schließt einen Streitfall ab; der Vorgang ist wieder aktiv, offene Klär-Wiedervorlagen entfallen.</summary>
     public void ResolveDispute(string resolution, ActorType actor, DateTimeOffset nowUtc)
     {
         EnsureOpen();
@@ -76,6 +77,7 @@ public sealed class ReceivableCase
         var text = Guard.RequiredText(resolution, CaseEvent.SummaryMaxLength, "Die Klärung");
 
         Status = ReceivableStatus.Active;
+        CancelOpenFollowUps(FollowUpReason.DisputeReview, nowUtc);
         AddEvent(CaseEventType.DisputeResolved, $"Streitfall geklärt: {text}", actor, nowUtc);
     }
 
@@ -96,7 +98,7 @@ public sealed class ReceivableCase
         AddEvent(CaseEventType.PaymentPromiseRecorded, text is null ? summary : $"{summary} {text}", actor, nowUtc);
     }
 
-    /// <summary>Beendet ein Zahlungsversprechen mit Begründung; der Vorgang ist wieder aktiv.</summary>
+    /// <summary>Beendet ein Zahlungsversprechen mit Begründung; der Vorgang ist wieder aktiv, offene Prüfungen der Zusage entfallen.</summary>
     public void EndPaymentPromise(string justification, DateOnly today, ActorType actor, DateTimeOffset nowUtc)
     {
         EnsureOpen();
@@ -107,6 +109,7 @@ public sealed class ReceivableCase
         var expired = PausedUntil is { } until && until < today;
         Status = ReceivableStatus.Active;
         PausedUntil = null;
+        CancelOpenFollowUps(FollowUpReason.PaymentPromiseCheck, nowUtc);
         AddEvent(CaseEventType.PaymentPromiseEnded,
             expired ? $"Abgelaufenes Zahlungsversprechen beendet: {text}" : $"Zahlungsversprechen beendet: {text}",
             actor, nowUtc);
@@ -204,6 +207,12 @@ public sealed class ReceivableCase
     /// <summary>Vermerkt eine ausgehende Nachricht, die sicher nicht versendet wurde.</summary>
     public void RecordOutgoingCommunicationNotSent(string subject, ActorType actor, DateTimeOffset nowUtc)
         => AddEvent(CaseEventType.CommunicationNotSent, $"E-Mail nicht versendet: {subject}", actor, nowUtc);
+
+    private void CancelOpenFollowUps(FollowUpReason reason, DateTimeOffset nowUtc)
+    {
+        foreach (var followUp in _followUps.Where(f => f.IsOpen && f.Reason == reason))
+            followUp.Cancel(nowUtc);
+    }
 
     private FollowUp OpenFollowUp(Guid followUpId)
         => _followUps.FirstOrDefault(f => f.Id == followUpId && f.IsOpen)

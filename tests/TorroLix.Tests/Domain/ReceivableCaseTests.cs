@@ -86,6 +86,29 @@ public class ReceivableCaseTests
     }
 
     [Fact]
+    public void Dispute_and_promise_changes_cancel_only_the_follow_ups_they_make_void()
+    {
+        var (_, receivableCase) = OverdueCase();
+        receivableCase.RecordPaymentPromise(Today.AddDays(5), Today, ActorType.User, Now);
+        var promiseCheck = receivableCase.ScheduleFollowUp(FollowUpReason.PaymentPromiseCheck, Today.AddDays(6), ActorType.User, Now);
+        var general = receivableCase.ScheduleFollowUp(FollowUpReason.General, Today.AddDays(3), ActorType.User, Now);
+        receivableCase.RecordDispute("Ware beschädigt", ActorType.User, Now);
+        Assert.Equal(FollowUpStatus.Cancelled, promiseCheck.Status);
+
+        var review = receivableCase.ScheduleFollowUp(FollowUpReason.DisputeReview, Today.AddDays(7), ActorType.User, Now);
+        receivableCase.ResolveDispute("Ersatz geliefert", ActorType.User, Now);
+        Assert.Equal(FollowUpStatus.Cancelled, review.Status);
+
+        receivableCase.RecordPaymentPromise(Today.AddDays(5), Today, ActorType.User, Now);
+        var secondCheck = receivableCase.ScheduleFollowUp(FollowUpReason.PaymentPromiseCheck, Today.AddDays(6), ActorType.User, Now);
+        var secondReview = receivableCase.ScheduleFollowUp(FollowUpReason.DisputeReview, Today.AddDays(8), ActorType.User, Now);
+        receivableCase.EndPaymentPromise("nicht gezahlt", Today, ActorType.User, Now);
+        Assert.Equal(FollowUpStatus.Cancelled, secondCheck.Status);
+        Assert.True(secondReview.IsOpen);
+        Assert.True(general.IsOpen);
+    }
+
+    [Fact]
     public void Manual_payment_closes_the_case_and_cancels_open_follow_ups()
     {
         var (invoice, receivableCase) = OverdueCase();
