@@ -31,7 +31,11 @@ internal sealed partial class AiAnalysisPanel
         }
 
         _applyButton.Enabled = idle && review is { CanDecide: true } && applyText is not null;
-        _acknowledgeButton.Enabled = idle && review is { CanDecide: true } && !AiReviewPolicy.ChangesCase(review.ProposedAction);
-        _rejectButton.Enabled = idle && review is { Status: AiReviewStatus.Pending };
+        var canAcknowledge = review is { CanDecide: true } && !AiReviewPolicy.ChangesCase(review.ProposedAction);
+        var canReject = review is { Status: AiReviewStatus.Pending };
+        _acknowledgeButton.Visible = canAcknowledge;
+        _acknowledgeButton.Enabled = idle && canAcknowledge;
+        _rejectButton.Visible = canReject;
+        _rejectButton.Enabled = idle && canReject;
     }
 }
