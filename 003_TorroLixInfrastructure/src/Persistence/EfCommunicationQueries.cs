@@ -150,13 +150,13 @@ internal sealed class EfCommunicationQueries : ICommunicationQueries
     }
 
     /// <summary>
-    /// Failed can always be resolved. Sending can be resolved only once it has not been updated for
+    /// DeliveryUnknown can always be resolved. Sending can be resolved only once it has not been updated for
     /// at least StaleSendingAfter; the boundary counts, because the test is &gt;=. For example, if
     /// it was updated at 10:00 and StaleSendingAfter is 15 minutes, it becomes resolvable at
     /// exactly 10:15. A null status, as on inbound mail, never matches.
     /// </summary>
     private static bool CanResolve(OutboundDeliveryStatus? status, DateTimeOffset updatedAtUtc, DateTimeOffset nowUtc) =>
-        status == OutboundDeliveryStatus.Failed
+        status == OutboundDeliveryStatus.DeliveryUnknown
         || (status == OutboundDeliveryStatus.Sending && nowUtc - updatedAtUtc >= MailLimits.StaleSendingAfter);
 
     private static CommunicationListItem ToItem(Row row, IReadOnlyDictionary<Guid, CaseInfo> cases, DateTimeOffset nowUtc)

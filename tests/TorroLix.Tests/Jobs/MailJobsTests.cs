@@ -121,7 +121,36 @@ public class MailJobsTests
         var communications = app.Get<CommunicationService>();
         var unclear = Assert.Single(await communications.GetListAsync(CommunicationFilter.Outbound, CancellationToken.None));
         Assert.Equal(OutboundDeliveryStatus.DeliveryUnknown, unclear.DeliveryStatus);
+        Assert.True(unclear.NeedsReview);
+        Assert.True((await communications.GetDetailAsync(unclear.MessageId, CancellationToken.None)).CanResolveDelivery);
         await communications.ConfirmDeliveredAsync(unclear.MessageId, CancellationToken.None);
         Assert.Equal(OutboundDeliveryStatus.Sent, (await communications.GetDetailAsync(unclear.MessageId, CancellationToken.None)).Summary.DeliveryStatus);
+    }
+
+    [Fact]
+    public async Task A_failed_send_offers_no_confirmation_and_its_corrected_draft_is_sent_again()
+    {
+        var (app, caseId) = await StartWithCustomerAsync();
+        using var _ = app;
+        var settings = app.Get<MailboxSettingsService>();
+        await settings.ReplacePasswordAsync("falsch", CancellationToken.None);
+        var outbound = app.Get<OutboundMailService>();
+        var proposal = await outbound.PrepareAsync(caseId, DraftKind.PaymentReminder, CancellationToken.None);
+        var draftId = await outbound.CreateDraftAsync(caseId, proposal.CaseVersion, proposal.Recipient, DraftKind.PaymentReminder,
+            proposal.Subject, proposal.Body, CancellationToken.None);
+        await outbound.ApproveAsync(draftId, proposal.CaseVersion, CancellationToken.None);
+
+        var failed = await outbound.SendAsync(draftId, CancellationToken.None);
+        Assert.Equal(OutboundDeliveryStatus.Failed, failed.Status);
+        var communications = app.Get<CommunicationService>();
+        Assert.False((await communications.GetDetailAsync(failed.MessageId, CancellationToken.None)).CanResolveDelivery);
+        Assert.Empty(await communications.GetListAsync(CommunicationFilter.NeedsReview, CancellationToken.None));
+        await Assert.ThrowsAsync<DomainRuleViolationException>(() => communications.ConfirmDeliveredAsync(failed.MessageId, CancellationToken.None));
+
+        await settings.ReplacePasswordAsync(LocalMail.Password, CancellationToken.None);
+        await outbound.UpdateDraftAsync(draftId, proposal.Subject, "Korrigiert: " + proposal.Body, CancellationToken.None);
+        await outbound.ApproveAsync(draftId, proposal.CaseVersion, CancellationToken.None);
+        Assert.Equal(OutboundDeliveryStatus.Sent, (await outbound.SendAsync(draftId, CancellationToken.None)).Status);
+        Assert.StartsWith("Korrigiert:", Assert.Single(await LocalMail.InboxAsync(LocalMail.Customer)).TextBody);
     }
 }
