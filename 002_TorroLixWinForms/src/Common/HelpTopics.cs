@@ -16,7 +16,10 @@ internal static class HelpTopics
 
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            // Mono does not shell-open a document and does not fall back to the desktop's opener (xdg-open).
+            using var process = Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(path) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open") { UseShellExecute = false, ArgumentList = { path } });
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or FileNotFoundException)
         {

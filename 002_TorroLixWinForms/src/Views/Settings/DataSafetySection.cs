@@ -356,8 +356,11 @@ internal sealed class DataSafetySection : UserControl
             // exist.
             Directory.CreateDirectory(folder);
             // Explorer is started from the Windows directory by its full path and without the
-            // shell. The folder is passed as one argument, so spaces in it need no quoting.
-            var explorer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+            // shell; elsewhere the desktop's opener (xdg-open). The folder is passed as one
+            // argument, so spaces in it need no quoting.
+            var explorer = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe")
+                : "xdg-open";
             using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = explorer,
