@@ -155,6 +155,8 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
             // Replacing the DataSource moves Current, which raises OnCurrentMessageChanged and
             // starts its own detail load. The explicit load below cancels that one through
             // _detailLoad.
+            // Mono's grid moves to the old row while it rebinds and fails when that row is beyond the new list.
+            messagesBindingSource.Position = 0;
             messagesBindingSource.DataSource = new SortableBindingList<CommunicationRow>(rows);
 
             if (rows.Count == 0)

@@ -160,6 +160,8 @@ internal sealed class FollowUpsView : UserControl, IActivatableView
 
             this._today = result.Today;
             List<FollowUpRow> rows = result.Items.Select(FollowUpRow.From).ToList();
+            // Mono's grid moves to the old row while it rebinds and fails when that row is beyond the new list.
+            this.followUpsBindingSource.Position = 0;
             this.followUpsBindingSource.DataSource = new SortableBindingList<FollowUpRow>(rows);
             this.countLabel.Text =
                 $"Überfällig: {result.OverdueCount} · Heute: {result.TodayCount} · Kommend: {result.UpcomingCount} "

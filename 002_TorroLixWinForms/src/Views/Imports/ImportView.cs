@@ -183,6 +183,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         fieldChoices.AddRange(ImportFieldInfo.All.Select(f => new FieldChoice(
             (int)f,
             ImportFieldInfo.DisplayName(f) + (ImportFieldInfo.IsRequired(f) ? " *" : string.Empty))));
+        targetFieldColumn.CellTemplate = new FieldChoiceCell();
         targetFieldColumn.DataSource = fieldChoices;
         targetFieldColumn.DisplayMember = nameof(FieldChoice.Text);
         targetFieldColumn.ValueMember = nameof(FieldChoice.Value);
@@ -551,6 +552,8 @@ internal sealed class ImportView : UserControl, IActivatableView
                 r.Row.RequiresReview);
         }
         // A new sortable list on every filter change. Sorting is lost when the filter changes.
+        // Mono's grid moves to the old row while it rebinds and fails when that row is beyond the new list.
+        previewBindingSource.Position = 0;
         previewBindingSource.DataSource = new SortableBindingList<ImportPreviewRowView>(rows);
     }
 

@@ -22,6 +22,9 @@ internal sealed partial class CaseActionDialog : Form
         InitializeComponent();
 
         UiStyler.StyleDialog(this, okButton, options.OkRole, cancelButton, styleLabels: true);
+        // Mono sizes the auto-sized dialog without the rows that span both columns and ignores its
+        // MinimumSize; the layout's own minimum keeps the dialog at least at that size.
+        layoutPanel.MinimumSize = MinimumSize - (Size - ClientSize);
 
         Text = options.Title;
         introLabel.Text = options.Intro;

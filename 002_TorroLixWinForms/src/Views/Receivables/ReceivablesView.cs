@@ -206,6 +206,8 @@ internal sealed class ReceivablesView : UserControl, IActivatableView
 
             _today = result.Today;
             var rows = result.Items.Select(item => ReceivableRow.From(item, result.Today)).ToList();
+            // Mono's grid moves to the old row while it rebinds and fails when that row is beyond the new list.
+            receivablesBindingSource.Position = 0;
             receivablesBindingSource.DataSource = new SortableBindingList<ReceivableRow>(rows);
 
             countLabel.Text = $"{rows.Count} von {result.TotalCount} Vorgängen · Stand {DisplayTexts.FormatDate(result.Today)}";
