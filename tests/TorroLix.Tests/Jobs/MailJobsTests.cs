@@ -128,7 +128,7 @@ public class MailJobsTests
     }
 
     [Fact]
-    public async Task A_failed_send_offers_no_confirmation_and_its_corrected_draft_is_sent_again()
+    public async Task A_failed_send_offers_no_confirmation_and_its_draft_stays_correctable_after_a_refused_correction()
     {
         var (app, caseId) = await StartWithCustomerAsync();
         using var _ = app;
@@ -147,6 +147,7 @@ public class MailJobsTests
         Assert.Empty(await communications.GetListAsync(CommunicationFilter.NeedsReview, CancellationToken.None));
         await Assert.ThrowsAsync<DomainRuleViolationException>(() => communications.ConfirmDeliveredAsync(failed.MessageId, CancellationToken.None));
 
+        await Assert.ThrowsAsync<DomainRuleViolationException>(() => outbound.UpdateDraftAsync(draftId, " ", proposal.Body, CancellationToken.None));
         await settings.ReplacePasswordAsync(LocalMail.Password, CancellationToken.None);
         await outbound.UpdateDraftAsync(draftId, proposal.Subject, "Korrigiert: " + proposal.Body, CancellationToken.None);
         await outbound.ApproveAsync(draftId, proposal.CaseVersion, CancellationToken.None);
