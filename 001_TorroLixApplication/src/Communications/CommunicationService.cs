@@ -80,7 +80,7 @@ public sealed class CommunicationService
             // A previous case that no longer exists is skipped rather than treated as an error, so
             // reassignment still succeeds.
             var previousCase = await unitOfWork.Receivables.GetByIdAsync(previousId, cancellationToken).ConfigureAwait(false);
-            previousCase?.RecordCommunicationRemoved(message.Subject, wasReply: true, ActorType.System, now);
+            previousCase?.RecordCommunicationRemoved(message.Subject, wasReply: false, ActorType.System, now);
         }
 
         // The target always records an incoming communication, whether this is a first assignment
