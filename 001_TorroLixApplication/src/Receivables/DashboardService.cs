@@ -60,7 +60,7 @@ public sealed class DashboardService
         return new DashboardSummary(
             today,
             currencies,
-            items.Count(i => i.Proposal.IsDueOn(today)),
+            open.Count(i => i.Proposal.IsDueOn(today)),
             activePromises,
             promised.Count - activePromises,
             open.Count(i => i.CaseStatus == ReceivableStatus.Disputed),
