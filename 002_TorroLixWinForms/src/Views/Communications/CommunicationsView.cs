@@ -507,6 +507,10 @@ internal sealed partial class CommunicationsView : UserControl, IActivatableView
                 _lifetime.Token).ConfigureAwait(true);
             cases = result.Items;
         }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+        {
+            return;
+        }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             _logger.LogError(exception, "Vorgänge für die Zuordnung konnten nicht geladen werden.");
