@@ -154,8 +154,9 @@ public sealed class EmailSignature
                 "Der Name der Signatur darf keine Zeilenumbrüche oder Steuerzeichen enthalten.");
         }
 
+        var text = NormalizeText(bodyText);
         Name = trimmed;
         NameKey = KeyOf(trimmed);
-        BodyText = NormalizeText(bodyText);
+        BodyText = text;
     }
 }
