@@ -1,30 +1,14 @@
 namespace TorroLix.Application.Communications;
 
+/// <summary>
+/// Starts at 1; AlreadyRunning is reported when a sync is requested while another is still in
+/// progress.
+/// </summary>
 public enum MailSyncStatus
 {
-    Completed,
-    ConfigurationMissing,
-    InvalidCredentials,
-    ConnectionFailed
+    Completed = 1,
+    NotConfigured,
+    MissingCredentials,
+    Failed,
+    AlreadyRunning
 }
-
-/// <summary>
-/// Outcome of one mailbox sync; Error can stay null even when Status is not Completed.
-/// </summary>
-public sealed record MailSyncResult(
-    MailSyncStatus Status,
-    Email.EmailOperationStatus? Error,
-    int Found,
-    int Imported,
-    int AutoAssigned,
-    int Skipped,
-    int Problems,
-    bool Resynchronized);
-
-/// <summary>
-/// Running counts reported while a sync is in progress.
-/// </summary>
-public sealed record MailSyncProgress(
-    int Total,
-    int Processed,
-    int Imported);

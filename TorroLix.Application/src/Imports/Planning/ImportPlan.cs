@@ -1,12 +1,18 @@
-using TorroLix.Domain.Customers;
+using TorroLix.Domain.Common;
 using TorroLix.Domain.Imports;
-using TorroLix.Domain.Invoices;
-using TorroLix.Domain.Receivables;
 
 namespace TorroLix.Application.Imports.Planning;
 
-/// <summary>Neuer Debitor in der Planung — Referenz über einen temporären Schlüssel (vor dem Insert).</summary>
-internal sealed record PlannedNewCustomer(string Key, string Name, string? ExternalCustomerId, string? Email);
-
-/// <summary>Geplante Änderungen an einem bestehenden Debitor.</summary>
-internal sealed record PlannedCustomerUpdate(Guid CustomerId, string? NewName, string? EmailToAssign, IReadOnlyList<string> Changes);
+/// <summary>
+/// Result of planning an import: the other data sets the intent methods need on top of the preview
+/// itself. The planner is pure: computing a plan writes nothing.
+/// </summary>
+internal sealed record ImportPlan(
+    IReadOnlyList<ImportPreviewRow> Rows,
+    IReadOnlyList<PlannedNewCustomer> NewCustomers,
+    IReadOnlyList<PlannedCustomerUpdate> CustomerUpdates,
+    IReadOnlyList<PlannedNewInvoice> NewInvoices,
+    IReadOnlyList<PlannedInvoiceUpdate> InvoiceUpdates,
+    IReadOnlyList<PlannedMissingInvoice> MissingInvoices,
+    ImportBatchCounts Counts,
+    string DataToken);
