@@ -13,7 +13,7 @@ using TorroLix.Domain.Receivables;
 
 namespace TorroLix.Application.Ai;
 
-// Phase 16: the confirmation workflow for AI proposals (MVP AC-1).
+// The confirmation workflow for AI proposals.
 //
 // Nothing here talks to a provider again and nothing here analyses a message: the proposal is
 // read from the stored communication.CommunicationMessage + ai.AiAnalysis pair. A decision only
@@ -28,8 +28,8 @@ namespace TorroLix.Application.Ai;
 // acknowledged: no case action, no invoice change, nothing sent or changed outside TorroLix.
 //
 // WHY AiReviewOutdatedException: a proposal quotes the evidence it was shown — the message, the
-// mapping and the case state. When any of that changed after the analysis ("outdated suggestion"
-// in the MVP wording) the action is refused WITHOUT any change; the user re-analyses.
+// mapping and the case state. When any of that changed after the analysis ("outdated suggestion")
+// the action is refused WITHOUT any change; the user re-analyses.
 public sealed class AiReviewService
 {
     // The point of an explicit confirmation is a real payment promise, so its own note is used.
@@ -66,7 +66,7 @@ public sealed class AiReviewService
     }
 
     // ------------------------------------------------------------------------------------------
-    // Read: the effective proposal for a message (MVP AC-1)
+    // Read: the effective proposal for a message
     // ------------------------------------------------------------------------------------------
 
     public async Task<AiReviewProposal?> GetAsync(Guid messageId, CancellationToken cancellationToken)
@@ -150,7 +150,7 @@ public sealed class AiReviewService
     // Decisions
     // ------------------------------------------------------------------------------------------
 
-    // MVP AC-1: "the system offers to set the payment promise" — the date is the user's confirmed
+    // "The system offers to set the payment promise": the date is the user's confirmed
     // value (prefilled from the AI suggestion in the UI), recorded through the ordinary audited
     // case action, plus the confirmation decision and its audit entry.
     public Task AcceptPaymentPromiseAsync(
@@ -195,7 +195,7 @@ public sealed class AiReviewService
             },
             cancellationToken);
 
-    // MVP AC-1: "classifies it as a dispute" — reason = the user's confirmed (editable) text.
+    // "Classifies it as a dispute": reason = the user's confirmed (editable) text.
     public Task AcceptDisputeAsync(
         Guid messageId,
         Guid analysisId,
@@ -235,7 +235,7 @@ public sealed class AiReviewService
             },
             cancellationToken);
 
-    // Informational proposals (MVP: "the AI result is recorded as a note") — no case action;
+    // Informational proposals ("the AI result is recorded as a note") — no case action;
     // nothing visible to the customer and no intervention state changes.
     public Task AcknowledgeAsync(Guid messageId, Guid analysisId, CancellationToken cancellationToken) =>
         DecideWithoutCaseActionAsync(messageId, analysisId, accept: true, cancellationToken);
@@ -397,7 +397,7 @@ public sealed class AiReviewService
             invoice.IsPaid);
     }
 
-    // German day format for audit text (MVP wording: "17.12.2026").
+    // German day format for audit text ("17.12.2026").
     private static string Format(DateOnly date) => date.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
 
     // Stable reference to the exact analysis + proposal being decided (audit trail).

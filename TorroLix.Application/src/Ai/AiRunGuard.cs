@@ -4,9 +4,9 @@ using TorroLix.Domain.Ai;
 
 namespace TorroLix.Application.Ai;
 
-// Phase 15: the in-process half of "eine Klassifikation nicht doppelt startbar".
+// The in-process half of "eine Klassifikation nicht doppelt startbar".
 //
-// WHY: MVP AC-3 asks that one classification and one draft "cannot be started twice". This class
+// WHY: one classification and one draft "cannot be started twice". This class
 // keeps a task for a message from running twice at the same time within this process.
 public sealed class AiRunGuard
 {

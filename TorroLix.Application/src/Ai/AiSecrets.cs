@@ -3,7 +3,7 @@ using TorroLix.Domain.Ai;
 
 namespace TorroLix.Application.Ai;
 
-// Phase 15: the AI API keys (Anthropic / OpenAI) are independent secret entries, one per
+// The AI API keys (Anthropic / OpenAI) are independent secret entries, one per
 // provider, so a user holding only one AI key can still save it without touching the other.
 public static class AiSecrets
 {

@@ -2,7 +2,7 @@ using TorroLix.Domain.Ai;
 
 namespace TorroLix.Application.Ai;
 
-// Phase 15: the non-secret AI settings, as shown on the Einstellungen → AI page.
+// The non-secret AI settings, as shown on the Einstellungen → AI page.
 //
 // ProviderType is null while AI is switched off (anbieter "Kein AI-Anbieter"). The two key
 // flags tell the UI whether a key is already stored FOR EACH PROVIDER; the key itself is not part

@@ -11,7 +11,7 @@ namespace TorroLix.Application.Communications;
 /// <summary>Use cases für die serverseitige E-Mail-Signaturverwaltung.</summary>
 /// <remarks>
 /// Änderungen, Löschungen und Standardwechsel sind <b>konkurrenzsicher</b> (Revision, Optimistic Concurrency)
-/// und werden auditiert (§ R1, § R9).
+/// und werden auditiert.
 /// </remarks>
 public sealed class EmailSignatureService
 {

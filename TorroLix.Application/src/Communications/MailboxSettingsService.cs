@@ -11,18 +11,18 @@ using Microsoft.Extensions.Logging;
 namespace TorroLix.Application.Communications;
 
 /// <summary>
-/// Ansicht der Postfachkonfiguration für den Verwaltungsdialog — <b>ohne</b> das Passwort (§ R10/B10:
-/// ein Klartextpasswort verlässt den Server grundsätzlich nicht).
+/// Ansicht der Postfachkonfiguration für den Verwaltungsdialog — <b>ohne</b> das Passwort (ein
+/// Klartextpasswort verlässt den Server grundsätzlich nicht).
 /// </summary>
 /// <param name="Values">Die in der Datenbank hinterlegten Werte; <c>null</c>, solange das Postfach noch nicht eingerichtet wurde.</param>
 /// <param name="HasPassword"><c>true</c>, wenn ein Postfach-Passwort im <see cref="ISecretStore"/> hinterlegt ist.</param>
 public sealed record MailboxSettingsView(MailboxSettingsValues? Values, bool HasPassword);
 
 /// <summary>
-/// Use cases für das <b>Forderungspostfach</b>: Einrichten/Ändern der Server-/Postfachangaben
-/// (§ B2/B10/R10), Lesen, Passwort setzen/ersetzen/entfernen (§ R10, § B10.4) und Verbindungstest (§ B10.10).
-/// Konfiguration und Passwort liegen in <b>getrennten</b> Verantwortlichkeiten (§ R10/B10.3): die Konfiguration
-/// in la_postfachkonfiguration, das Passwort im ISecretStore. Jede Änderung wird auditiert (§ R1, § R9).
+/// Use cases für das <b>Forderungspostfach</b>: Einrichten/Ändern der Server-/Postfachangaben,
+/// Lesen, Passwort setzen/ersetzen/entfernen und Verbindungstest.
+/// Konfiguration und Passwort liegen in <b>getrennten</b> Verantwortlichkeiten: die Konfiguration
+/// in MailboxConfigurations, das Passwort im ISecretStore. Jede Änderung wird auditiert.
 /// </summary>
 public sealed class MailboxSettingsService
 {
@@ -135,7 +135,7 @@ public sealed class MailboxSettingsService
         return change;
     }
 
-    /// <summary>Ersetzt das hinterlegte Postfach-Passwort. Der Wert verlässt den Dienst nie (§ R10).</summary>
+    /// <summary>Ersetzt das hinterlegte Postfach-Passwort. Der Wert verlässt den Dienst nie.</summary>
     /// <exception cref="MailboxNotConfiguredException">Das Postfach ist noch nicht eingerichtet.</exception>
     public async Task ReplacePasswordAsync(string password, CancellationToken cancellationToken)
     {
@@ -160,7 +160,7 @@ public sealed class MailboxSettingsService
         return removed;
     }
 
-    /// <summary>Prüft Postfachverbindung und SMTP-Versandfähigkeit (§ B10.10). Nichts wird gesendet oder verändert.</summary>
+    /// <summary>Prüft Postfachverbindung und SMTP-Versandfähigkeit. Nichts wird gesendet oder verändert.</summary>
     /// <exception cref="MailboxNotConfiguredException">Das Postfach ist noch nicht eingerichtet.</exception>
     public async Task<MailboxConnectionTestResult> TestConnectionAsync(CancellationToken cancellationToken)
     {

@@ -9,8 +9,8 @@ using TorroLix.Domain.Ai;
 
 namespace TorroLix.Infrastructure.Ai;
 
-// AI-2/AI-3: OpenAI-Provider ueber die offizielle Responses API (POST /v1/responses).
-// Bewusst ohne SDK-Dependency (docs/ai/provider-http-design.md, §10 CbD): ein Request, eine
+// OpenAI-Provider ueber die offizielle Responses API (POST /v1/responses).
+// Bewusst ohne SDK-Dependency: ein Request, eine
 // Response — das SDK bringt gegenueber HttpClient keinen Mehrwert. Structured Outputs via
 // text.format json_schema, strict=true.
 internal sealed class OpenAiProvider : IAiProvider

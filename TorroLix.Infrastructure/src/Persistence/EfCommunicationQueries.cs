@@ -5,7 +5,7 @@ using TorroLix.Domain.Communications;
 
 namespace TorroLix.Infrastructure.Persistence;
 
-/// <summary>Lesender Nachrichten-Zugriff (ADR-0017).</summary>
+/// <summary>Lesender Nachrichten-Zugriff.</summary>
 internal sealed class EfCommunicationQueries : ICommunicationQueries
 {
     private readonly IDbContextFactory<TorroLixDbContext> _contextFactory;

@@ -79,7 +79,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
 
         // Verhindert, dass Sicherung und Migration zweier gleichzeitig startender Instanzen
         // aufeinandertreffen, und verschafft dem EF-Migrationslock selbst exklusive Sicherheit
-        // (siehe ADR 0053). Der Lock gilt nur für den Initialisierungsstart, nicht dauerhaft.
+        // Der Lock gilt nur für den Initialisierungsstart, nicht dauerhaft.
         await using var _ = (await AcquireStartupLockAsync(cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
 
         // Runs only while this process holds the startup lock.
@@ -134,7 +134,7 @@ internal sealed partial class SqliteDatabaseInitializer : IDatabaseInitializer
     private void PruneBackups(string currentBackup)
     {
         // Das Prüfkriterium ist an der schon erzeugten Sicherung erfüllt; ein fehlgeschlagenes
-        // Aufräumen macht den Start nicht ungültig (ADR 0048).
+        // Aufräumen macht den Start nicht ungültig.
         try
         {
             // Keeps at most 10 automatic backups, not counting the one just written.

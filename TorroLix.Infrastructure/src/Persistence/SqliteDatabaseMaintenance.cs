@@ -9,7 +9,7 @@ namespace TorroLix.Infrastructure.Persistence;
 
 /// <summary>
 /// Manuelle Sicherung und Faktenlesung der lokalen SQLite-Datenbank. Nutzt denselben
-/// konsistenten Backup-Vorgang wie die Migrationssicherung (siehe ADR 0044, 0048).
+/// konsistenten Backup-Vorgang wie die Migrationssicherung.
 /// </summary>
 internal sealed class SqliteDatabaseMaintenance : IDatabaseMaintenance
 {

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace TorroLix.Infrastructure.Persistence.Migrations
 {
     /// <summary>
-    /// Phase 1 review: external source identity + restricted case-event/follow-up FKs.
+    /// External source identity + restricted case-event/follow-up FKs.
     /// </summary>
     public partial class Phase1ReviewSourceIdentity : Migration
     {

@@ -7,7 +7,7 @@ namespace TorroLix.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
     /// <summary>
-    /// Phase 6: creates only the operator-decision table.
+    /// Creates only the operator-decision table.
     /// </summary>
     public partial class Phase6AiReview : Migration
     {

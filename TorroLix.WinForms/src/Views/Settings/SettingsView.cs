@@ -147,7 +147,7 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
     }
 
     /// <summary>
-    /// Requirement §10a: the shell asks before leaving the tab that unsaved
+    /// The shell asks before leaving the tab that unsaved
     /// signature edits would otherwise be lost silently.
     /// </summary>
     public bool ConfirmLeave() => _signatureSection.ConfirmDiscardChanges();
