@@ -1,18 +1,54 @@
+using TorroLix.Domain.Common;
+
 namespace TorroLix.Domain.Receivables;
 
-public enum FollowUpReason
+/// <summary>Eine Wiedervorlage eines Forderungsvorgangs; geändert wird sie nur über den Vorgang.</summary>
+public sealed class FollowUp
 {
-    PaymentPromiseCheck = 1,
-    DisputeReview = 2,
-    General = 3
-}
+    private FollowUp() { }
 
-/// <summary>
-/// Cancelled is a separate member from Completed, so the two can be told apart.
-/// </summary>
-public enum FollowUpStatus
-{
-    Open = 1,
-    Completed = 2,
-    Cancelled = 3
+    public Guid Id { get; private set; }
+
+    public Guid ReceivableCaseId { get; private set; }
+
+    public FollowUpReason Reason { get; private set; }
+
+    public FollowUpStatus Status { get; private set; }
+
+    public DateOnly DueDate { get; private set; }
+
+    public DateTimeOffset CreatedAtUtc { get; private set; }
+
+    public DateTimeOffset? CompletedAtUtc { get; private set; }
+
+    public bool IsOpen => Status == FollowUpStatus.Open;
+
+    internal static FollowUp Create(Guid receivableCaseId, FollowUpReason reason, DateOnly dueDate, DateTimeOffset nowUtc)
+    {
+        Guard.Utc(nowUtc);
+        if (!Enum.IsDefined(reason))
+            throw new DomainRuleViolationException("Unbekannter Grund der Wiedervorlage.");
+
+        return new FollowUp
+        {
+            Id = Guard.NewId(nowUtc),
+            ReceivableCaseId = receivableCaseId,
+            Reason = reason,
+            Status = FollowUpStatus.Open,
+            DueDate = dueDate,
+            CreatedAtUtc = nowUtc
+        };
+    }
+
+    internal void Complete(DateTimeOffset nowUtc) => Close(FollowUpStatus.Completed, nowUtc);
+
+    internal void Cancel(DateTimeOffset nowUtc) => Close(FollowUpStatus.Cancelled, nowUtc);
+
+    internal void Reschedule(DateOnly dueDate) => DueDate = dueDate;
+
+    private void Close(FollowUpStatus status, DateTimeOffset nowUtc)
+    {
+        Status = status;
+        CompletedAtUtc = Guard.Utc(nowUtc);
+    }
 }
