@@ -238,7 +238,7 @@ public static class AiPromptBuilder
         // Bodies longer than 8000 characters are cut to exactly 8000, and the truncation note is
         // added after the cut. A 9000-character body therefore reaches the model as 8000
         // characters plus the note, and the fingerprint covers the shortened text.
-        if (body.Length > 8000) body = body[..8000] + "\n[… gekürzt]";
+        if (body.Length > AiPolicy.MaxMessageCharacters) body = body[..AiPolicy.MaxMessageCharacters] + "\n[… gekürzt]";
         // The layout is always a subject line, an empty line, then the body or "(kein
         // Textinhalt)", so the content is never blank.
         return string.Join("\n",

@@ -198,7 +198,7 @@ public sealed class MailboxConfiguration
     {
         // 253 characters is the DNS limit for a host name. Lowercasing happens before the check,
         // so the stored host is always lowercase.
-        string text = Guard.RequiredText(value, 253, displayName).ToLowerInvariant();
+        string text = Guard.RequiredText(value, HostNames.MaxLength, displayName).ToLowerInvariant();
 
         if (!HostNames.IsValid(text))
         {

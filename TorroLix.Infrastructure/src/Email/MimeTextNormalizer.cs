@@ -31,10 +31,10 @@ internal static class MimeTextNormalizer
 
         // Exactly 100,000 characters still counts as Full; only longer text is cut and marked
         // Truncated.
-        return normalized.Length <= 100_000
+        return normalized.Length <= CommunicationMessage.BodyMaxLength
             ? new NormalizedContent(normalized, MessageContentStatus.Complete)
             : new NormalizedContent(
-                MessageText.Truncate(normalized, 100_000),
+                MessageText.Truncate(normalized, CommunicationMessage.BodyMaxLength),
                 MessageContentStatus.Truncated);
     }
 
@@ -243,7 +243,7 @@ internal static class MimeTextNormalizer
     /// </summary>
     public static EmailAttachmentInfo Attachment(string? fileName, string? mimeType, long? sizeBytes) =>
         new EmailAttachmentInfo(
-            MessageText.SingleLine(fileName, 255),
-            MessageText.SingleLine(mimeType, 127),
+            MessageText.SingleLine(fileName, CommunicationAttachment.FileNameMaxLength),
+            MessageText.SingleLine(mimeType, CommunicationAttachment.ContentTypeMaxLength),
             sizeBytes is >= 0 ? sizeBytes : null);
 }

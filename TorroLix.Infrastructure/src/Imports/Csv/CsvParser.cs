@@ -177,11 +177,11 @@ internal static class CsvParser
         }
 
         // The check runs before appending, so a field may hold at most 4,000 characters.
-        if (field.Length >= 4_000)
+        if (field.Length >= CsvLimits.MaxFieldLength)
         {
             throw new CsvFormatException(
                 line,
-                $"Ein Feld ist länger als {4_000.ToString(System.Globalization.CultureInfo.InvariantCulture)} Zeichen.");
+                $"Ein Feld ist länger als {CsvLimits.MaxFieldLength.ToString(System.Globalization.CultureInfo.InvariantCulture)} Zeichen.");
         }
 
         _ = field.Append(character);
@@ -194,11 +194,11 @@ internal static class CsvParser
         fieldWasQuoted = false;
         afterClosingQuote = false;
         // Checked after adding, so a record may have at most 100 fields; the 101st throws.
-        if (fields.Count > 100)
+        if (fields.Count > CsvLimits.MaxColumns)
         {
             throw new CsvFormatException(
                 line,
-                $"Mehr als {100.ToString(System.Globalization.CultureInfo.InvariantCulture)} Spalten.");
+                $"Mehr als {CsvLimits.MaxColumns.ToString(System.Globalization.CultureInfo.InvariantCulture)} Spalten.");
         }
     }
 
@@ -210,11 +210,11 @@ internal static class CsvParser
         records.Add(new CsvRecord(lineNumber, [.. fields]));
         fields.Clear();
         // At most 100,000 records; the next one throws.
-        if (records.Count > 100_000)
+        if (records.Count > CsvLimits.MaxRecords)
         {
             throw new CsvFormatException(
                 line,
-                $"Mehr als {100_000.ToString(System.Globalization.CultureInfo.InvariantCulture)} Datensätze.");
+                $"Mehr als {CsvLimits.MaxRecords.ToString(System.Globalization.CultureInfo.InvariantCulture)} Datensätze.");
         }
 
         // Cancellation is checked only on every 1,000th record, which keeps the per-record cost
