@@ -142,7 +142,7 @@ public sealed class MailboxSyncService : IDisposable
         var resync = checkpoint == 0;
         // A changed UIDVALIDITY only logs here; the checkpoint itself comes from CheckpointFor
         // with the current value, and a stored UIDVALIDITY of 0 is treated as no previous value.
-        if (state is not null && state.UidValidity != 0 && state.UidValidity != (long)uidValidity)
+        if (state is not null && state.UidValidity != 0 && state.UidValidity != uidValidity)
         {
             _logger.LogWarning(
                 "UIDVALIDITY der INBOX hat sich geändert; der alte Checkpoint wird nicht verwendet (konservative Resynchronisation).");
@@ -263,7 +263,7 @@ public sealed class MailboxSyncService : IDisposable
             // An empty ID list skips the query; messages without a Message-ID can then never be
             // dropped as resync duplicates.
             var known = messageIds.Count == 0
-                ? (IReadOnlyList<ResyncCandidate>)Array.Empty<ResyncCandidate>()
+                ? Array.Empty<ResyncCandidate>()
                 : await unitOfWork.Communications.GetResyncCandidatesAsync(messageIds, cancellationToken)
                     .ConfigureAwait(false);
             var before = created.Count;

@@ -409,7 +409,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         try
         {
             mappingGrid.Rows.Clear();
-            foreach (var column in (_inspection?.Columns ?? (IReadOnlyList<CsvColumnInfo>)[]))
+            foreach (var column in (_inspection?.Columns ?? []))
             {
                 // Matched by exact, case-sensitive column name. Columns with no stored mapping
                 // show NoField.
@@ -477,7 +477,7 @@ internal sealed class ImportView : UserControl, IActivatableView
         // Without an inspection there are no columns to validate against, so no problems are shown
         // yet.
         var problems = _inspection is null
-            ? (IReadOnlyList<string>)[]
+            ? []
             : ValidateMapping();
         var required = string.Join(", ", ImportFieldInfo.Required.Select(f => $"{ImportFieldInfo.DisplayName(f)} " +
             (mapped.Contains(f) ? "✓" : "✗")));

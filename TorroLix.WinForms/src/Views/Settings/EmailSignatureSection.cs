@@ -438,7 +438,7 @@ internal sealed class EmailSignatureSection : UserControl
 		{
 			await _signatures.DeleteAsync(selected.Id, selected.Revision, token).ConfigureAwait(false);
 			// A null id lands the reload on the first remaining signature.
-			return ((Guid?)null, selected.IsDefault
+			return (null, selected.IsDefault
 				? "Signatur gelöscht. Es ist keine Standardsignatur mehr festgelegt."
 				: "Signatur gelöscht.");
 		}).ConfigureAwait(true);
