@@ -269,15 +269,13 @@ internal sealed class ImapSmtpEmailService : IEmailService
 
     private static ImapClient CreateImapClient()
     {
-        var client = new ImapClient { Timeout = TimeoutMilliseconds };
         // Das systemweite Zertifikatsvertrauen bleibt Standard.
-        return client;
+        return new ImapClient { Timeout = TimeoutMilliseconds };
     }
 
     private static SmtpClient CreateSmtpClient()
     {
-        var client = new SmtpClient { Timeout = TimeoutMilliseconds };
-        return client;
+        return new SmtpClient { Timeout = TimeoutMilliseconds };
     }
 
     private async Task<EmailOperationStatus> TestImapAsync(
