@@ -872,7 +872,7 @@ internal static partial class ImportPlanner
 
             // Uses the stored date when the file has none, so a new due date cannot fall before an
             // invoice date already on record.
-            if ((item.InvoiceDate ?? invoice.InvoiceDate) is { } date2 && date2 > item.DueDate)
+            if ((item.InvoiceDate ?? invoice.InvoiceDate) is { } invoiceDate && invoiceDate > item.DueDate)
             {
                 return "Das Rechnungsdatum läge nach der neuen Fälligkeit.";
             }
