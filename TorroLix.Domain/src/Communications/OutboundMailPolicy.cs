@@ -63,8 +63,8 @@ public static class OutboundMailPolicy
             return OutboundBlockReason.PaymentPromiseActive;
         }
 
-        // Any other proposed action, including the promise follow-up outside a promised status, is
-        // blocked as not due.
+        // A proposed reminder or promise follow-up may be sent; any other proposed action is blocked
+        // as not due.
         return proposal.ActionType switch
         {
             ReceivableActionType.PrepareReminder

@@ -22,8 +22,7 @@ internal sealed class EfFollowUpQueries : IFollowUpQueries
     }
 
     /// <summary>
-    /// includeClosed is not read below, so open and closed follow-ups are both returned whatever
-    /// its value.
+    /// Completed and cancelled follow-ups are returned only when includeClosed is true.
     /// </summary>
     public async Task<IReadOnlyList<FollowUpWorkListRecord>> GetFollowUpsAsync(
         bool includeClosed,
@@ -35,6 +34,7 @@ internal sealed class EfFollowUpQueries : IFollowUpQueries
         // never reach the work list.
         var followUps = await context.FollowUps
             .AsNoTracking()
+            .Where(fu => includeClosed || fu.Status == FollowUpStatus.Open)
             .Join(
                 context.ReceivableCases.AsNoTracking(),
                 fu => fu.ReceivableCaseId,

@@ -100,6 +100,8 @@ public class ReceivablesJobsTests
 
         await cases.CompleteFollowUpAsync(moved.Reference, CancellationToken.None);
         Assert.Contains((await list.GetWorkListAsync(FollowUpWorkListFilter.Done, CancellationToken.None)).Items, i => i.FollowUpId == due.FollowUpId);
+        // The open-only query leaves the completed follow-up out.
+        Assert.DoesNotContain(await app.Get<IFollowUpQueries>().GetFollowUpsAsync(includeClosed: false, CancellationToken.None), r => r.FollowUpId == due.FollowUpId);
     }
 
     [Fact]

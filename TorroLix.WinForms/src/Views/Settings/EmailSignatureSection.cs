@@ -208,7 +208,7 @@ internal sealed class EmailSignatureSection : UserControl
 	/// </summary>
 	private static string PreviewOf(string? text)
 	{
-		// The preview passes no extra signature flag and compares against the bare body: if
+		// The preview opens no paragraph and compares against the bare body: if
 		// composing returned the body unchanged, nothing was attached and a placeholder is shown.
 		// Line feeds become Environment.NewLine because a TextBox only breaks lines on CR LF.
 		string composed = new DraftSignatureComposer().Start(PreviewBody, text, openParagraph: false);

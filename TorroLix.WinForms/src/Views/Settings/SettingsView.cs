@@ -220,8 +220,8 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
                     "„Verbindung testen“ und „Passwort ersetzen“ sind verfügbar, sobald das Postfach gespeichert wurde.");
             }
 
-            // The password box is cleared on every load, also after a failed save, so a typed
-            // password is never kept across a reload.
+            // The password box is cleared on every load, so a typed password is never kept across
+            // a reload.
             _passwordTextBox.Clear();
             UpdateState();
         }
@@ -358,11 +358,13 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
         // Captured before the save because the reload below sets _isConfigured from the new state,
         // which would hide a first-time save from the Replaced warning case.
         bool wasConfigured = _isConfigured;
-        MailboxConfigurationChange change = MailboxConfigurationChange.None;
+        MailboxConfigurationChange? change = null;
 
-        // A failed or cancelled save leaves change at Unchanged, so the switch below shows no
-        // status; the reload still runs and restores the stored values over the edits.
+        // A failed or cancelled save leaves change at null: the edits and the typed password stay
+        // in the form for correction, and no reload overwrites them.
         await RunAsync(async token => change = await _settings.SaveAsync(values, password, token).ConfigureAwait(false)).ConfigureAwait(true);
+        if (change is null)
+            return;
 
         // Clear the box immediately - a stored password is never re-shown.
         _passwordTextBox.Clear();
@@ -419,13 +421,19 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
             return;
         }
 
-        // The status below is set even when RunAsync failed, because failures are swallowed there;
-        // only the error dialog distinguishes the outcomes.
-        await RunAsync(token => _settings.ReplacePasswordAsync(password, token)).ConfigureAwait(true);
+        // RunAsync swallows failures after showing them, so the success status follows only a
+        // completed replacement.
+        bool replaced = false;
+        await RunAsync(async token =>
+        {
+            await _settings.ReplacePasswordAsync(password, token).ConfigureAwait(false);
+            replaced = true;
+        }).ConfigureAwait(true);
 
         _passwordTextBox.Clear();
         await LoadAsync().ConfigureAwait(true);
-        UiStyler.ShowStatus(_resultLabel, StatusRole.Success, "Passwort gespeichert.");
+        if (replaced)
+            UiStyler.ShowStatus(_resultLabel, StatusRole.Success, "Passwort gespeichert.");
     }
 
     private async void OnRemovePasswordButtonClick(object? sender, EventArgs e)
@@ -433,10 +441,12 @@ internal sealed class SettingsView : UserControl, IActivatableView, IUnsavedChan
         if (!UserMessages.Confirm(this, "Das hinterlegte Postfach-Passwort entfernen? Danach ist kein Abruf und kein Versand mehr möglich."))
             return;
 
-        // As with replacement, the success text follows regardless of the outcome of RunAsync.
-        await RunAsync(token => _settings.RemovePasswordAsync(token)).ConfigureAwait(true);
+        // As with replacement, the success text follows only a password that was removed.
+        bool removed = false;
+        await RunAsync(async token => removed = await _settings.RemovePasswordAsync(token).ConfigureAwait(false)).ConfigureAwait(true);
         await LoadAsync().ConfigureAwait(true);
-        UiStyler.ShowStatus(_resultLabel, StatusRole.Success, "Passwort entfernt.");
+        if (removed)
+            UiStyler.ShowStatus(_resultLabel, StatusRole.Success, "Passwort entfernt.");
     }
 
     private void OnImapSecurityChanged(object? sender, EventArgs e) =>
